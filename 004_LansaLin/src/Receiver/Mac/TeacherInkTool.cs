@@ -1,0 +1,12 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+
+namespace LansaLin.Receiver.Mac;
+
+/// <summary>
+/// Drawing tool kinds available for the teacher's annotations.
+/// </summary>
+internal enum TeacherInkTool { Pen, Line, Arrow, Rectangle, Ellipse, FilledRectangle, FilledEllipse, Text, Eraser }
