@@ -33,32 +33,3 @@ namespace LansaLin
         }
     }
 }
-
-namespace LansaLin.Screen
-{
-    internal static class SCREEN_CONST//명시된 매직넘버 상수화
-    {
-        internal const int BLOCK_SIZE = 32;
-        internal const int MAX_WIDTH = 8192;
-        internal const int MAX_HEIGHT = 8192;
-        /// <summary>
-        /// The high bits flag 16-bit pixels, an attached MD5 and deflate. The low bits hold the
-        /// mode, read through SC_TYPE_MODE_BITMASK.
-        /// </summary>
-        internal const uint SC_TYPE_16BIT = 0b_0100_0000_0000_0000_0000_0000_0000_0000;
-        internal const uint SC_TYPE_MD5 = 0b_0010_0000_0000_0000_0000_0000_0000_0000;
-        internal const uint SC_TYPE_C_DEFLATE = 0b_0000_0001_0000_0000_0000_0000_0000_0000;
-        internal const uint SC_TYPE_RAW = 0b_0000_0000;
-        internal const uint SC_TYPE_256COLOR_INDEX = 0b_0001;
-        internal const uint SC_TYPE_16COLOR_INDEX = 0b_0010;
-        internal const uint SC_TYPE_4COLOR_INDEX = 0b_0011;
-        internal const uint SC_TYPE_2COLOR_INDEX = 0b_0100;
-        internal const uint SC_TYPE_1COLOR = 0b_0101;
-        internal const uint SC_TYPE_MODE_BITMASK = 0b_011111;
-        /// <summary>
-        /// The block row goes in the high byte and the block column in the low byte: x 64, y 96
-        /// gives (3 &lt;&lt; 8) | 2 = 770.
-        /// </summary>
-        internal static ushort PointToIndex(int x, int y) { return checked((ushort)((y / BLOCK_SIZE << 8) | (x / BLOCK_SIZE))); }
-    }
-}

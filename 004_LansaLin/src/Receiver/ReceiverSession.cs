@@ -1,9 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Net.WebSockets;
 using System.Text.Json;
-using LansaLin.Mac.Broadcast.Media;
-using LansaLin.Mac.Broadcast.Transport;
-using LansaLin.Receiver.Core;
 
 namespace LansaLin.Receiver;
 

@@ -3,8 +3,6 @@ using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using LansaLin.Mac.Broadcast.Media;
-using LansaLin.Receiver.Core;
 
 namespace LansaLin.Receiver.Mac;
 

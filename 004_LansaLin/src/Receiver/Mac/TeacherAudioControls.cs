@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using LansaLin.Mac.Broadcast.Media;
 
 namespace LansaLin.Receiver.Mac;
 

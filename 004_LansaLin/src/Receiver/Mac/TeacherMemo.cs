@@ -4,7 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Media;
 using Avalonia.Styling;
-using ShareRegionInk;
+using Memo = LansaLin.Receiver.Mac.ShareRegionInk.Memo;
 
 namespace LansaLin.Receiver.Mac;
 
