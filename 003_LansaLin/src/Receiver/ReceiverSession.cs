@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using LansaLin.Broadcast.Transport;
 
 namespace LansaLin.Receiver;
 
@@ -21,6 +22,13 @@ public sealed class ReceiverSession : IAsyncDisposable
     public event Action<string>? Status;
     public event Action? LectureClosed;
     bool lectureClosed;
+
+    public ReceiverSession()
+    {
+        State.SystemCommand += HandleCommand;
+        State.Caster += SetCaster;
+        State.Changed += ResetVoice;
+    }
 
     public Task RunAsync(JoinRequest request)
     {
@@ -232,7 +240,7 @@ public sealed class ReceiverSession : IAsyncDisposable
         {
             return false;
         }
-        Participant? target = State.GetParticipant(key);
+        TeacherParticipant? target = State.GetParticipant(key);
         if (target is null) return false;
         await SendChatBodyAsync("//w " + target.Name + " " + System.Net.WebUtility.HtmlEncode(text));
         return true;

@@ -183,7 +183,7 @@ internal static class TeacherProtocol
         throw new InvalidDataException("강의 제어 응답이 잘렸습니다.");
     }
 
-    private static void ReadCatalog(WireReader reader, bool identity)
+    internal static void ReadCatalog(WireReader reader, bool identity)
     {
         var count = reader.U16();
         // The count is capped before looping, so a bad count fails fast instead of reading
