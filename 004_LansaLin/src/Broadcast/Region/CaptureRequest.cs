@@ -172,6 +172,15 @@ internal static partial class ObjectiveC
         return result.Task;
     }
 
+    private static unsafe void Complete(nint block, nint result, nint error)
+    {
+        // The block runs once, so the handle that carried finish is freed before finish runs.
+        var handle = GCHandle.FromIntPtr(((Block*)block)->Context);
+        var finish = (Action<nint, nint>)handle.Target!;
+        handle.Free();
+        finish(result, error);
+    }
+
     private static void CompleteStatus(nint block, nint error)
     {
         // The status path reuses the value path with a zero result; finish ignores it.

@@ -118,7 +118,7 @@ internal static class ScreenCapture
         return ObjectiveC.CallAsync(block => ObjectiveC.RequestContent(
             ObjectiveC.Class("SCShareableContent"),
             ObjectiveC.Selector("getShareableContentExcludingDesktopWindows:onScreenWindowsOnly:completionHandler:"),
-            false, true, block), read);
+            0, 1, block), read);
     }
 
     static IEnumerable<nint> Children(nint array)

@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace LansaLin.Receiver.Mac;
 

@@ -25,6 +25,8 @@ internal static class MacAudioDevices
     private const uint DeviceList = 1684370979;
     private const uint DeviceUid = 1969841184;
     private const uint Name = 1819173229;
+    private const uint Input = 0x696E7074;
+    private const uint Output = 0x6F757470;
 
     [DllImport(Audio)]
     private static extern int AudioObjectGetPropertyDataSize(
@@ -98,6 +100,32 @@ internal static class MacAudioDevices
         {
             CFRelease(value);
         }
+    }
+
+    /// <summary>
+    /// Inputs first, outputs second. A device with streams both ways is in both lists; one whose
+    /// UID or name cannot be read is left out.
+    /// </summary>
+    internal static unsafe (List<MacAudioDevice>, List<MacAudioDevice>) Read()
+    {
+        Address address = new(DeviceList, Global, 0);
+        Check(AudioObjectGetPropertyDataSize(1, ref address, 0, nint.Zero, out var size));
+        var ids = new uint[size / sizeof(uint)];
+        fixed (uint* data = ids)
+        {
+            Check(AudioObjectGetPropertyData(1, ref address, 0, nint.Zero, ref size, data));
+        }
+        List<MacAudioDevice> inputs = [], outputs = [];
+        foreach (var id in ids.AsSpan(0, (int)(size / sizeof(uint))))
+        {
+            if (ReadString(id, DeviceUid) is not { } uid || ReadString(id, Name) is not { } name)
+            {
+                continue;
+            }
+            if (HasStreams(id, Input)) inputs.Add(new(uid, name));
+            if (HasStreams(id, Output)) outputs.Add(new(uid, name));
+        }
+        return (inputs, outputs);
     }
 
     internal static void Select(nint queue, string? uid)

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using LansaLin.Broadcast.Transport;
@@ -60,12 +61,14 @@ public sealed class ReceiverApp : Application
         // mode never applies.
         theme.Palettes[ThemeVariant.Light] = new ColorPaletteResources { Accent = MacAppearance.AccentColor };
         Styles.Add(theme);
+        // The colour picker's controls have no look until their Fluent styles are included.
+        Styles.Add(new StyleInclude((Uri?)null) { Source = new Uri("avares://Avalonia.Controls.ColorPicker/Themes/Fluent/Fluent.xaml") });
         RequestedThemeVariant = ThemeVariant.Light;
     }
 
     public override void OnFrameworkInitializationCompleted()
     {
-        if (TryGetFeature<IActivatableLifetime>() is { } lifetime)
+        if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime lifetime)
         {
             // Registered before the window exists. Open holds any uri that arrives this early.
             lifetime.Activated += (_, args) =>

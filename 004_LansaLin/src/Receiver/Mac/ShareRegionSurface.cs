@@ -95,8 +95,8 @@ internal sealed class ShareRegionSurface : Control
     internal RegionWindow.Selection? GetCaptureArea(Window owner)
     {
         if (Bounds.Width < 2 || Bounds.Height < 2
-            || TranslatePoint(default, owner) is not { } topLeft
-            || GetNativeWindow(owner) is not { } window || window == nint.Zero)
+            || this.TranslatePoint(default, owner) is not { } topLeft
+            || GetNativeWindow(owner) is var window && window == nint.Zero)
         {
             return null;
         }

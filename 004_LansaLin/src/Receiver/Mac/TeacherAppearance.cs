@@ -11,11 +11,29 @@ namespace LansaLin.Receiver.Mac;
 
 internal static class TeacherAppearance
 {
-    internal static readonly IBrush Paper = new SolidColorBrush(Color.Parse("#FCFCFB"));
-    private static readonly IBrush ActionSurface = new SolidColorBrush(Color.Parse("#F7F7F7"));
-    private static readonly IBrush ActiveIcon = new SolidColorBrush(Color.Parse("#C45200"));
-    private static readonly IBrush BroadcastStart = new SolidColorBrush(Color.Parse("#1766C2"));
-    private static readonly IBrush BroadcastStop = new SolidColorBrush(Color.Parse("#C43036"));
+    internal static readonly IBrush Paper = new SolidColorBrush(Avalonia.Media.Color.Parse("#FCFCFB"));
+    private static readonly IBrush ActionSurface = new SolidColorBrush(Avalonia.Media.Color.Parse("#F7F7F7"));
+    private static readonly IBrush ActiveIcon = new SolidColorBrush(Avalonia.Media.Color.Parse("#C45200"));
+    private static readonly IBrush BroadcastStart = new SolidColorBrush(Avalonia.Media.Color.Parse("#1766C2"));
+    private static readonly IBrush BroadcastStop = new SolidColorBrush(Avalonia.Media.Color.Parse("#C43036"));
+    /// <summary>Control names of the drawing tool buttons.</summary>
+    internal const string Pen = "TeacherPen";
+    internal const string Eraser = "TeacherEraser";
+    internal const string Undo = "TeacherUndo";
+    internal const string Clear = "TeacherClear";
+
+    internal static IBrush Color(string hex, double opacity = 1) => new SolidColorBrush(Avalonia.Media.Color.Parse(hex), opacity);
+
+    /// <summary>
+    /// A stroke icon tool button with the "ink-tool" class, so Apply's disabled style reaches it.
+    /// </summary>
+    internal static Button IconButton(string name, string label, string glyph)
+    {
+        var button = MacAppearance.Tool(label, glyph);
+        button.Name = name;
+        button.Classes.Add("ink-tool");
+        return button;
+    }
 
     /// <summary>
     /// Only buttons whose content is a Path get recoloured; any other content is left unchanged.
@@ -133,4 +151,15 @@ internal static class TeacherAppearance
         people.Setters.Add(new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(0)));
         window.Styles.Add(people);
     }
+}
+
+/// <summary>
+/// Stroke-only path data for the drawing tools, on the same grid as MacAppearance's icons.
+/// </summary>
+internal static class StandardIconGlyphs
+{
+    internal const string Pen = "M3,17 L4,13 L14,3 L17,6 L7,16 Z M12,5 L15,8";
+    internal const string Eraser = "M3,12 L11,4 L17,10 L9,18 Z M6,9 L12,15 M9,18 H18";
+    internal const string Undo = "M7,4 L3,8 L7,12 M3,8 H12 A5,5 0 0 1 12,18 H8";
+    internal const string Clear = "M3,5 H17 M8,5 V3 H12 V5 M5,5 L6,18 H14 L15,5 M8.5,8 V15 M11.5,8 V15";
 }

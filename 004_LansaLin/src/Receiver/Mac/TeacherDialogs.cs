@@ -1,3 +1,8 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+
 namespace LansaLin.Receiver.Mac;
 
 internal static class TeacherDialogs

@@ -1,4 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Styling;
+using Avalonia.Threading;
 using AvaloniaColor = Avalonia.Media.Color;
 
 namespace LansaLin.Receiver.Mac;
@@ -101,6 +105,11 @@ internal sealed class TeacherDrawingControls
         }
         palette.Items.Add(new MenuItem { Header = row, StaysOpenOnClick = true });
         palette.Items.Add(new MenuItem { Header = "색 선택...", InputGesture = new KeyGesture(Key.K, KeyModifiers.Meta) });
+        // A picked colour goes through the text box too, like the swatches.
+        var picker = new ColorView { IsAlphaEnabled = false };
+        picker.ColorChanged += (_, e) => hex.Text = $"#{e.NewColor.ToUInt32() & 0xffffff:X6}";
+        ColorPicker.Content = picker;
+        ColorPicker.FlyoutPresenterClasses.Add("drawing-color-picker");
         var width = new MenuItem { Header = "두께" };
         foreach (var size in new[] { 2, 3, 4, 5, 6, 8 })
         {
@@ -169,6 +178,6 @@ internal sealed class TeacherDrawingControls
         ToolTip.SetTip(Eraser, "지우개");
         ToolTip.SetTip(Undo, "되돌리기\n⌘Z");
         ToolTip.SetTip(Clear, "현재 선택 공유 화면의 주석 모두 지우기");
-        surface.RequestMemo = point => { if (canUse()) memo.OpenAt(point); };
+        surface.TextRequested += point => { if (canUse()) memo.OpenAt(point); };
     }
 }

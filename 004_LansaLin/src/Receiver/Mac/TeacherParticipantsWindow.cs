@@ -62,9 +62,9 @@ internal sealed class TeacherParticipantsWindow : Window
         filter.Click += (_, _) => { var person = Selected(); if (person != null) filterChat(person.Key); };
         // Each toggle picks grant or revoke from the current state, so one button serves both
         // directions.
-        voice.Click += async (_, _) => { var person = Selected(); if (person != null) await RequestAsync(() => session.ManageParticipantAsync(person.Key, state.Casters.Contains(person.Key) ? ParticipantAction.RevokeCaster : ParticipantAction.GrantCaster)); };
-        chat.Click += async (_, _) => { var person = Selected(); if (person != null) await RequestAsync(() => session.ManageParticipantAsync(person.Key, person.CanChat ? ParticipantAction.RevokeChat : ParticipantAction.GrantChat)); };
-        assistant.Click += async (_, _) => { var person = Selected(); if (person != null) await RequestAsync(() => session.ManageParticipantAsync(person.Key, person.Role == AssistantRole ? ParticipantAction.DemoteInstructor : ParticipantAction.PromoteInstructor)); };
+        voice.Click += async (_, _) => { var person = Selected(); if (person != null) await RequestAsync(() => session.ManageParticipantAsync(person.Key, state.Casters.Contains(person.Key) ? ParticipantAction.EndMicrophone : ParticipantAction.InviteMicrophone)); };
+        chat.Click += async (_, _) => { var person = Selected(); if (person != null) await RequestAsync(() => session.ManageParticipantAsync(person.Key, person.CanChat ? ParticipantAction.RestrictChat : ParticipantAction.AllowChat)); };
+        assistant.Click += async (_, _) => { var person = Selected(); if (person != null) await RequestAsync(() => session.ManageParticipantAsync(person.Key, person.Role == AssistantRole ? ParticipantAction.RemoveAssistant : ParticipantAction.AppointAssistant)); };
         kick.Click += async (_, _) => await KickSelectedAsync();
         refresh.Click += async (_, _) => await RequestAsync(session.RefreshBlockedAsync);
         unblock.Click += async (_, _) =>

@@ -70,8 +70,12 @@ internal sealed class TeacherWindow : Window
         broadcast.Classes.Add("broadcast-control");
         // Drawing is allowed only while a broadcast is live and the window is neither closing nor
         // disconnected.
-        drawing = new(this, shareSurface, memo, () => ink,
-            () => { UpdateMouseRouting(); UpdateControls(); }, () => !closing && !disconnected && run is not null);
+        drawing = new(shareSurface, () => ink, () => !closing && !disconnected && run is not null,
+            this, memo, () => { UpdateMouseRouting(); UpdateControls(); });
+        // One ink for the window: the surface draws into it, the broadcast renders it into frames.
+        ink = new();
+        shareSurface.Ink = ink;
+        drawing.ApplyInkSettings();
         area.Foreground = MacAppearance.Muted;
         status.Foreground = MacAppearance.Muted;
         chat = new(this, session);
@@ -320,9 +324,8 @@ internal sealed class TeacherWindow : Window
                     // re-enables them.
                     microphone.IsEnabled = systemAudio.IsEnabled = false;
                     var started = await TeacherBroadcast.StartAsync(
-                        session, selected, microphone.IsChecked == true, systemAudio.IsChecked == true, devices.MicrophoneUid,
-                        pause: shareSurface.HideCaptureArea, resume: shareSurface.ShowCaptureArea,
-                        shouldResume: () => !closing && !disconnected, lifetime.Token);
+                        session, selected, CurrentSelection, microphone.IsChecked == true, devices.MicrophoneUid,
+                        systemAudio.IsChecked == true, devices.SendLevel, ink, lifetime.Token);
                     // If the window started closing or the session dropped during startup,
                     // teardown already ran with `run` null. The new broadcast is disposed here
                     // instead of being kept.
