@@ -128,6 +128,7 @@ internal sealed class BroadcastSession : IAsyncDisposable
         firstScreen.TrySetResult(false);
         completion.TrySetResult();
         lifetime.Cancel();
+        client.Dispose();
     }
 
     /// <summary>
