@@ -274,7 +274,12 @@ internal sealed class ReceiverWindow : Window
         current.Audio.CasterReset += mixer.ClearCaster;
         if (OperatingSystem.IsMacOS() && audio is null)
         {
-            try { audio = new MacAudioOutput(mixer); audio.SetVolume(muted ? 0 : 1); }
+            try
+            {
+                audio = new MacAudioOutput(mixer);
+                audio.SetVolume(muted ? 0 : 1);
+                audio.Error += text => Dispatcher.UIThread.Post(() => status.Text = text);
+            }
             catch { status.Text = "오디오 장치를 열지 못했습니다."; }
         }
         await voice.AttachAsync(current);
