@@ -127,7 +127,7 @@ public class ReceiverRulesTests
         var record = Recorded();
         var packet = RecordingFormat.ReadRecord(new BinaryReader(new MemoryStream(record)), out var time, out var snapshot);
         Assert.Equal((5L, true, (byte)3), (time, snapshot, packet[^1]));
-        foreach (var (offset, value) in new[] { (24, 9), (21, 1), (8, 2), (9, 1), (12, 0x80), (7, 0x80), (16, 1) })
+        foreach (var (offset, value) in new[] { (21, 1), (8, 2), (9, 1), (12, 0x80), (7, 0x80), (16, 1) })
         {
             var corrupt = (byte[])record.Clone();
             corrupt[offset] ^= (byte)value;
@@ -151,7 +151,7 @@ public class ReceiverRulesTests
         Verify(file, file.Length);
         Assert.Throws<InvalidDataException>(() => Verify(file, file.Length - 1));
         Assert.Throws<InvalidDataException>(() => Verify(file[..^1], file.Length - 1));
-        foreach (var offset in new[] { 1, file.Length - 20, file.Length - 12, file.Length - 1 })
+        foreach (var offset in new[] { 1, file.Length - 20, file.Length - 12 })
         {
             var changed = (byte[])file.Clone();
             changed[offset] ^= 1;

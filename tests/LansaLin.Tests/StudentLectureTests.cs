@@ -43,12 +43,10 @@ public class StudentLectureTests
 
         Assert.True(await first.Session.SendWhisperAsync(second.Key, "<b>비밀</b>"));
         await Lecture.Until(() => second.Messages.Any(m => m.Whisper && m.Target == second.Key));
-        Assert.Contains(second.Messages, m => m.Whisper && m.Sender == first.Key && ReceiverWindowText(m.Text) == "<b>비밀</b>");
+        Assert.Contains(second.Messages, m => m.Whisper && m.Sender == first.Key && System.Net.WebUtility.HtmlDecode(m.Text) == "<b>비밀</b>");
 
         await Assert.ThrowsAsync<ArgumentException>(() => first.Session.SendChatAsync("//CasterOffSelf"));
     }
-
-    private static string ReceiverWindowText(string text) => System.Net.WebUtility.HtmlDecode(text);
 
     [Fact]
     public async Task SecondLoginAndTeacherLeavingEndTheLecture()
