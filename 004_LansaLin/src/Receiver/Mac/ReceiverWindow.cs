@@ -370,6 +370,9 @@ internal sealed class ReceiverWindow : Window
 
     public async Task CheckUpdateAsync(bool passive)
     {
+        // A teacher launch keeps this window hidden: the offer shows it, and it is hidden again once
+        // the offer is declined or its failure has been shown.
+        var hidden = !IsVisible;
         try
         {
             // No feed file beside the program: nothing to check.
@@ -380,7 +383,12 @@ internal sealed class ReceiverWindow : Window
                 if (!passive) status.Text = "최신 버전입니다.";
                 return;
             }
-            if (!await TeacherDialogs.ConfirmAsync(this, "업데이트", $"새 버전 {release.Version}을(를) 설치할 수 있습니다. 지금 설치할까요?", "설치")) return;
+            if (hidden) Show();
+            if (!await TeacherDialogs.ConfirmAsync(this, "업데이트", $"새 버전 {release.Version}을(를) 설치할 수 있습니다. 지금 설치할까요?", "설치"))
+            {
+                if (hidden) Hide();
+                return;
+            }
             status.Text = "업데이트를 내려받는 중";
             var installer = await MacUpdates.DownloadInstallerAsync(release, CancellationToken.None);
             Process.Start("/bin/sh", [installer]);
@@ -388,7 +396,10 @@ internal sealed class ReceiverWindow : Window
         }
         catch (Exception error)
         {
-            if (!passive) status.Text = "업데이트를 확인하지 못했습니다. " + error.Message;
+            if (passive) return;
+            status.Text = "업데이트를 확인하지 못했습니다. " + error.Message;
+            // The teacher window opens over this one next, so the failure is shown in a dialog first.
+            if (hidden && IsVisible) { await TeacherDialogs.ConfirmAsync(this, "업데이트", status.Text, "확인"); Hide(); }
         }
     }
 }
