@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Styling;
@@ -105,8 +106,9 @@ internal sealed class TeacherDrawingControls
         }
         palette.Items.Add(new MenuItem { Header = row, StaysOpenOnClick = true });
         palette.Items.Add(new MenuItem { Header = "색 선택...", InputGesture = new KeyGesture(Key.K, KeyModifiers.Meta) });
-        // A picked colour goes through the text box too, like the swatches.
-        var picker = new ColorView { IsAlphaEnabled = false };
+        // A picked colour goes through the text box too, like the swatches. The spectrum alone fits
+        // the flyout's width, which ColorView's template does not.
+        var picker = new ColorSpectrum { Height = 150 };
         picker.ColorChanged += (_, e) => hex.Text = $"#{e.NewColor.ToUInt32() & 0xffffff:X6}";
         ColorPicker.Content = picker;
         ColorPicker.FlyoutPresenterClasses.Add("drawing-color-picker");
