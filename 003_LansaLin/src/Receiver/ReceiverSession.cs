@@ -177,8 +177,9 @@ public sealed class ReceiverSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// Sends four zero bytes every 5 seconds. A write failure ends the heartbeat quietly and leaves
-    /// the lost link to the receive loop.
+    /// Sends four zero bytes every 5 seconds. A write failure, including a write to the stream that
+    /// the ending receive loop has already disposed, ends the heartbeat quietly and leaves the lost
+    /// link to the receive loop.
     /// </summary>
     async Task HeartbeatAsync(CancellationToken cancellation)
     {
@@ -189,7 +190,7 @@ public sealed class ReceiverSession : IAsyncDisposable
             {
                 await SendAsync((byte)TOKEN_ID.PING, new byte[4], cancellation);
             }
-            catch (IOException)
+            catch (Exception error) when (error is IOException or ObjectDisposedException)
             {
                 return;
             }
