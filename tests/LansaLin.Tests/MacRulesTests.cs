@@ -177,6 +177,16 @@ public class MacRulesTests
     }
 
     [Fact]
+    public async Task CaptureStopsWaitingAtItsDeadline()
+    {
+        var timedOut = false;
+        var never = new TaskCompletionSource<string>();
+        var result = await CaptureRequest.CompleteInTimeAsync(never.Task, TimeSpan.FromMilliseconds(20), () => timedOut = true).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(timedOut);
+        Assert.Null(result);
+    }
+
+    [Fact]
     public void CropCopiesRowsAndRefusesRegionsOutsideTheFrame()
     {
         var frame = new RawFrame(100, 3, Enumerable.Range(0, 1200).Select(i => (byte)(i % 251)).ToArray());

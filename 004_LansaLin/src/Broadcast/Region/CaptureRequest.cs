@@ -18,9 +18,9 @@ internal static class CaptureRequest
         catch (TimeoutException)
         {
             onTimeout();
-            // Waits for the late work anyway and swallows its failure, so its exception is never
-            // left unobserved.
-            try { await work; } catch (Exception) { }
+            // The late work is not awaited, so the deadline bounds the wait; its failure is still
+            // observed, so its exception is never left unobserved.
+            _ = work.ContinueWith(late => late.Exception, TaskContinuationOptions.OnlyOnFaulted);
             return null!;
         }
     }
