@@ -1,6 +1,10 @@
 using System.Text;
 using System.Text.Json;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using LansaLin.Broadcast.Media;
 using LansaLin.Broadcast.Region;
 using LansaLin.Receiver;
@@ -184,6 +188,31 @@ public class MacRulesTests
         var result = await CaptureRequest.CompleteInTimeAsync(never.Task, TimeSpan.FromMilliseconds(20), () => timedOut = true).WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(timedOut);
         Assert.Null(result);
+    }
+
+    [AvaloniaFact]
+    public void PenMenuChecksTheRealModeAndTheColourChooserTakesFocus()
+    {
+        var surface = new ShareRegionSurface();
+        var window = new Window();
+        var drawing = new TeacherDrawingControls(surface, () => new(), () => true, window, new TeacherMemo(), () => { });
+        window.Content = drawing.Pen;
+        window.Show();
+        var entries = drawing.Menu.Items.OfType<MenuItem>().ToArray();
+        MenuItem Item(string header) => entries.Concat(entries.SelectMany(m => m.Items.OfType<MenuItem>())).First(m => Equals(m.Header, header));
+        drawing.Menu.ShowAt(drawing.Pen);
+        Assert.True(Item("마우스").IsChecked);
+        drawing.Menu.Hide();
+        surface.SetDrawing(true);
+        drawing.Menu.ShowAt(drawing.Pen);
+        Assert.False(Item("마우스").IsChecked);
+        Assert.True(Item("자유 펜").IsChecked);
+
+        Item("색 선택...").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(drawing.ColorPicker.IsOpen);
+        Assert.Same(drawing.ColorPicker.Content, window.FocusManager?.GetFocusedElement());
+        window.Close();
     }
 
     [Fact]

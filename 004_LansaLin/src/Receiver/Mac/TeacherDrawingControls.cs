@@ -108,7 +108,7 @@ internal sealed class TeacherDrawingControls
         palette.Items.Add(new MenuItem { Header = "색 선택...", InputGesture = new KeyGesture(Key.K, KeyModifiers.Meta) });
         // A picked colour goes through the text box too, like the swatches. The spectrum alone fits
         // the flyout's width, which ColorView's template does not.
-        var picker = new ColorSpectrum { Height = 150 };
+        var picker = new ColorSpectrum { Height = 150, Focusable = true };
         picker.ColorChanged += (_, e) => hex.Text = $"#{e.NewColor.ToUInt32() & 0xffffff:X6}";
         ColorPicker.Content = picker;
         ColorPicker.FlyoutPresenterClasses.Add("drawing-color-picker");
@@ -129,7 +129,7 @@ internal sealed class TeacherDrawingControls
         {
             // Only the colour-chooser entry has a gesture. The menu closes first, and the picker
             // opens on a later dispatcher pass after rechecking use and window visibility.
-            if (item.InputGesture is not null) item.Click += (_, _) => { Menu.Hide(); Dispatcher.UIThread.Post(() => { if (canUse() && owner.IsVisible) { ColorPicker.ShowAt(Pen); hex.Focus(); } }); };
+            if (item.InputGesture is not null) item.Click += (_, _) => { Menu.Hide(); Dispatcher.UIThread.Post(() => { if (canUse() && owner.IsVisible) { ColorPicker.ShowAt(Pen); picker.Focus(); } }); };
         }
         // The first six items are the tool entries in the order added. The mouse entry must stay
         // at index 6, which Opening reads.
@@ -137,7 +137,7 @@ internal sealed class TeacherDrawingControls
         foreach (var tool in tools) tool.Click += (_, _) => Select((TeacherInkTool)tool.Tag!);
         Menu.Opening += (_, _) =>
         {
-            ((MenuItem)items[6]).IsChecked = surface.Drawing;
+            ((MenuItem)items[6]).IsChecked = !surface.Drawing;
             foreach (var tool in tools) tool.IsChecked = surface.Drawing && surface.Tool == (TeacherInkTool)tool.Tag!;
             // Colour and width are hidden while drawing text. The palette is disabled for the
             // eraser even when drawing is off.
