@@ -1,7 +1,11 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using LansaLin;
 using LansaLin.Broadcast.Media;
 using LansaLin.Broadcast.Transport;
 using LansaLin.Receiver;
+using LansaLin.Receiver.Mac;
 
 namespace LansaLin.Tests;
 
@@ -113,6 +117,32 @@ public class TeacherBroadcastTests
         await Lecture.Until(() => teacher.Room.ReadSnapshot()!.Blocked.Any(row => row.Key == key && row.Name == "학생1" && row.Seconds is > 0 and <= 300));
         await teacher.UnblockAsync(key);
         await lecture.JoinAsync("s1", "학생1");
+    }
+
+    [AvaloniaFact]
+    public async Task PickingABlockedRowFetchesNothing()
+    {
+        await using var lecture = new Lecture();
+        var teacher = await lecture.TeachAsync();
+        var student = await lecture.JoinAsync("s1", "학생1");
+        await Lecture.Until(() => teacher.Room.Find(student.Key)?.Connected == true);
+        await teacher.KickAsync(student.Key, 5);
+        await Lecture.Until(() => teacher.Room.Find(student.Key)?.Connected == false);
+        var window = new TeacherParticipantsWindow(teacher, _ => { }, _ => { }, false);
+        window.Show();
+        int Revision() => teacher.Room.ReadSnapshot()!.Revision;
+        var opened = Revision();
+        window.GetLogicalDescendants().OfType<TabControl>().Single().SelectedIndex = 1;
+        await Lecture.Until(() => teacher.Room.ReadSnapshot()!.Blocked.Length == 1);
+        window.Update(teacher.Room.ReadSnapshot()!);
+        var listed = Revision();
+        Assert.Equal(opened + 1, listed);
+
+        window.GetLogicalDescendants().OfType<ListBox>().Last().SelectedIndex = 0;
+        await teacher.SetNoticeAsync("공지");
+        await Lecture.Until(() => teacher.Room.ReadSnapshot()!.Notice == "공지");
+        Assert.Equal(listed + 1, Revision());
+        window.Close();
     }
 
     [Fact]

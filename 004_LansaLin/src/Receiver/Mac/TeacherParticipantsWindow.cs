@@ -75,9 +75,9 @@ internal sealed class TeacherParticipantsWindow : Window
             }
         };
         applyAdmission.Click += async (_, _) => await ChangeAdmissionAsync();
-        // Opening the removed-attendees tab always refetches that list; other tab changes do
-        // nothing.
-        tabs.SelectionChanged += async (_, _) => { if (ReferenceEquals(tabs.SelectedItem, exclusions)) await RequestAsync(session.RefreshBlockedAsync); };
+        // Opening the removed-attendees tab always refetches that list; other tab changes, and
+        // selections that bubble up from the lists inside the tabs, do nothing.
+        tabs.SelectionChanged += async (_, e) => { if (ReferenceEquals(e.Source, tabs) && ReferenceEquals(tabs.SelectedItem, exclusions)) await RequestAsync(session.RefreshBlockedAsync); };
         Update(state);
         if (selectWhisper) roster.SelectedItem = state.Participants.FirstOrDefault(p => session.Room.CanWhisper(p.Key));
     }
