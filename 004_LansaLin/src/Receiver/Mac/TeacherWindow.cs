@@ -121,10 +121,12 @@ internal sealed class TeacherWindow : Window
             await actions.WaitAsync();
             try
             {
-                // The session is disposed even if stopping the broadcast throws.
+                // The session is disposed even if stopping the broadcast throws, and neither
+                // failure escapes this handler, so the window still closes.
                 try { await StopAsync(); }
                 finally { await session.DisposeAsync(); }
             }
+            catch { }
             finally { actions.Release(); cleaned = true; Close(); }
         };
         Closed += (_, _) => { lifetime.Dispose(); closed.TrySetResult(); };
@@ -314,6 +316,8 @@ internal sealed class TeacherWindow : Window
         try
         {
             await actions.WaitAsync(lifetime.Token);
+            // Read before StopAsync clears `run`, so a failed stop is reported as one.
+            var stopping = run is not null;
             try
             {
                 if (run is not null) await StopAsync();
@@ -339,7 +343,7 @@ internal sealed class TeacherWindow : Window
                 }
             }
             catch (OperationCanceledException) when (closing) { throw; }
-            catch { status.Text = run is null ? "방송을 시작하지 못했습니다." : "방송을 중지하지 못했습니다."; }
+            catch { status.Text = stopping ? "방송을 중지하지 못했습니다." : "방송을 시작하지 못했습니다."; }
             finally { actions.Release(); }
         }
         catch (OperationCanceledException) when (closing || disconnected) { }
