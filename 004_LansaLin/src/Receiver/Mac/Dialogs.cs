@@ -192,6 +192,9 @@ sealed class VoiceControls : Border
                 catch
                 {
                     failure = "마이크 장치를 열지 못했습니다. 장치 연결과 권한을 확인하세요.";
+                    // An input that was created but failed to start is released, so the bar does
+                    // not show it as sending.
+                    if (input is { } failed) { input = null; await failed.DisposeAsync(); }
                     // Asks the server to end voice. A second failure here is ignored so the device
                     // message stays.
                     try { await current!.StopVoiceAsync(); } catch { }

@@ -262,6 +262,8 @@ internal sealed class MacAudioOutput : IDisposable
                 Check(AudioQueueAllocateBuffer(queue, 1920, out var buffer));
                 Fill(nint.Zero, queue, buffer);
             }
+            // A failed fill has no Error subscriber yet, so it fails the construction instead.
+            if (stopped) throw new InvalidOperationException("오디오 출력을 시작하지 못했습니다.");
             Check(AudioQueueStart(queue, nint.Zero));
         }
         catch
