@@ -21,8 +21,8 @@ public class PackLib
     [ThreadStatic]
     static PackingScratch? packingScratch;//멀티스레드 환경에서 스레드 정적(Static)으로 인스턴스에 접근
 
-    #region  Pakc
-    public static byte[] Pack(byte[] src, int SmartPos, bool is16)
+    #region  Pack
+    public static byte[] Pack(byte[] src, int blockIndex, bool is16)
     {
         uint type = 0;
 
@@ -97,10 +97,8 @@ public class PackLib
         // Deflate is tried only on 32 bytes or more and is kept only if it is smaller.
         if (pack.Length >= SCREEN_CONST.BLOCK_SIZE)
         {
-            byte[]? c = Utils.Compress(pack);
+            byte[] c = Utils.Compress(pack);
 
-            if (c == null)
-                throw new InvalidOperationException("Screen compression failed.");
             if (c.Length < pack.Length)
             {
                 pack = c;
@@ -122,7 +120,7 @@ public class PackLib
             }
         }
 
-        return PacketMaker.MakeBitmapPart(SmartPos, type, pack, md5);
+        return PacketMaker.MakeBitmapPart(blockIndex, type, pack, md5);
     }
 
     /// <summary>
@@ -143,20 +141,20 @@ public class PackLib
 
         // Example: 1024 pixels with 16 colours of 3 bytes give 512 index bytes, and PackSize is 1
         // + 48 + 512 = 561 against 3072 raw.
-        int ByteCount = Utils.Div1(PixelCount, clip);
+        int ByteCount = Utils.DivideRoundingUp(PixelCount, clip);
 
-        // When add_md5 is set, the first byte holds ColorCount - 1, which is 255 for 256 colours.
-        // Two-colour packs omit that byte because Unpack fixes their count at 2.
-        bool add_md5 = ColorCount != 2;
+        // When hasCountByte is set, the first byte holds ColorCount - 1, which is 255 for 256
+        // colours. Two-colour packs omit that byte because Unpack fixes their count at 2.
+        bool hasCountByte = ColorCount != 2;
 
-        int PackSize = (add_md5 ? 1 : 0) + ColorCount * bpp + ByteCount;
+        int PackSize = (hasCountByte ? 1 : 0) + ColorCount * bpp + ByteCount;
 
         if (data.Length <= PackSize) return null;
 
         byte[] pack = new byte[PackSize];
         int pos = 0;
 
-        if (add_md5)
+        if (hasCountByte)
             pack[pos++] = (byte)(ColorCount - 1);
 
         Array.Copy(palette, 0, pack, pos, ColorCount * bpp);
