@@ -18,7 +18,7 @@ public sealed class BroadcastOpusEncoder : IDisposable
     readonly byte[] scratch = new byte[4000];
     public BroadcastOpusEncoder()
     {
-        var pointer = opus_encoder_create(BroadcastPcmMixer.SampleRate, 1, AudioMode, out var error);
+        var pointer = opus_encoder_create(BroadcastPcmMixer.SampleRate, CLIENT_AUDIO_CONST.CHANNELS, AudioMode, out var error);
         encoder = new OpusHandle(pointer);
         if (encoder.IsInvalid || error != 0) {
             encoder.Dispose(); throw new InvalidOperationException($"강사 Opus 인코더 초기화에 실패했습니다. 코드 {error}");

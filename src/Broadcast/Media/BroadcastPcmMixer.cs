@@ -5,7 +5,7 @@ namespace LansaLin.Broadcast.Media;
 /// </summary>
 public sealed class BroadcastPcmMixer
 {
-    public const int SampleRate = 48000, SamplesPerFrame = 960;
+    public const int SampleRate = CLIENT_AUDIO_CONST.SAMPLE_RATE, SamplesPerFrame = 960;
     const int Capacity = SampleRate / 5; // 200ms of bounded audio.
     readonly object gate = new();
     readonly Input microphone = new(), system = new();

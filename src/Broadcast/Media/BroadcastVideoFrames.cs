@@ -38,7 +38,7 @@ public static class ScreenFrameEncoder
         bool forceFull = baseline is null || baseline.Width != current.Width || baseline.Height != current.Height;
 
         var blocks = new List<byte[]>();
-        const int size = 32;
+        const int size = SCREEN_CONST.BLOCK_SIZE;
         for (int top = 0; top < current.Height; top += size) {
             for (int left = 0; left < current.Width; left += size) {
                 // Edge blocks are clipped: a width of 100 gives block widths 32, 32, 32 and 4.

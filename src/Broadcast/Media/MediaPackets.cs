@@ -4,8 +4,8 @@ namespace LansaLin.Broadcast.Media;
 
 static class MediaPackets
 {
-    internal const byte Screen = 0x19, Audio = 0x0f;
-    internal const ushort TeacherCaster = 0;
+    internal const byte Screen = (byte)TOKEN_ID.SCREEN, Audio = (byte)TOKEN_ID.AUDIO;
+    internal const ushort TeacherCaster = GLOBAL_CONST.TEACHER_CASTER_POS;
     /// <summary>
     /// The header is the token byte plus a big-endian payload length, so each packet is 5 bytes
     /// longer than its payload.
