@@ -49,31 +49,31 @@ internal static class TeacherProtocol
         using var client = new TcpClient(join.Root.AddressFamily) { NoDelay = true };
         await client.ConnectAsync(join.Root.Address, join.Root.Port, cancellation);
         var stream = client.GetStream();
-        var body = new WireWriter().U32(2053120032).U32(100029).Text("2027.0.0").Text(join.User).Text(join.Credential)
-            .U32(10).Text(join.Nickname).Text(join.Site).U32(join.Lecture).Text(join.Title).ToArray();
-        await stream.WriteAsync(WireFraming.Encode(210, body), cancellation);
+        var body = new WireWriter().U32(VersionStr.ROOT_SERVER_VERSION).U32(100029).Text(VersionStr.BASIC_VERSION).Text(join.User).Text(join.Credential)
+            .U32((uint)USER_LEVEL_CODE.TEACHER).Text(join.Nickname).Text(join.Site).U32(join.Lecture).Text(join.Title).ToArray();
+        await stream.WriteAsync(WireFraming.Encode((byte)TOKEN_ID.LECTURE_INIT_REQUEST, body), cancellation);
         WirePacket packet;
         // Token 0 frames are skipped until the assignment reply arrives.
         do packet = await WireFraming.ReadAsync(stream, cancellation);
-        while (packet.Token == 0);
-        if (packet.Token != 211) throw new InvalidDataException("강의 서버 배정 응답이 올바르지 않습니다.");
+        while (packet.Token == (byte)TOKEN_ID.PING);
+        if (packet.Token != (byte)TOKEN_ID.LECTURE_INIT_RESULT) throw new InvalidDataException("강의 서버 배정 응답이 올바르지 않습니다.");
         var reader = new WireReader(packet.Payload);
         var error = reader.U32();
         if (error != 0) throw new BroadcastDenied(error);
-        var lecture = reader.Endpoint(); var reconnect = reader.U8();
+        var lecture = reader.Endpoint(); var teacher = reader.U8();
         // Only a value of exactly 1 is accepted here.
-        if (reconnect != 1) throw new InvalidOperationException("관리 서버에서 강사로 승인되지 않았습니다.");
+        if (teacher != 1) throw new InvalidOperationException("관리 서버에서 강사로 승인되지 않았습니다.");
         var publicHost = reader.Text(); reader.End();
         return (lecture, publicHost);
     }
 
     internal static byte[] LectureLogin(string user, string credential)
-        => WireFraming.Encode(10, new WireWriter().U16(1).Text("2027.0.0").Text(user).Text(credential).U64(0).U16(65535).ToArray());
+        => WireFraming.Encode((byte)TOKEN_ID.CHAT, new WireWriter().U16((ushort)CHAT_PACKET_CODE.USER_LOGIN).Text(VersionStr.BASIC_VERSION).Text(user).Text(credential).U64(0).U16((ushort)CHAT_PACKET_CODE.END).ToArray());
 
-    internal static byte[] TicketCapability() => WireFraming.Encode(10, new WireWriter().U16(65535).U32(0x4C535431).U16(1).ToArray());
+    internal static byte[] TicketCapability() => WireFraming.Encode((byte)TOKEN_ID.CHAT, new WireWriter().U16((ushort)CHAT_PACKET_CODE.END).U32(BroadcastTimeStatus.Capability).U16(1).ToArray());
     internal static byte[] Command(uint key, uint sequence, string command)
-        => WireFraming.Encode(10, new WireWriter().U16(30).U32(key).U32(sequence).U64((ulong)DateTime.Now.Ticks).Text(command).U16(65535).ToArray());
-    internal static byte[] ClearScreen() => WireFraming.Encode(25, new WireWriter().U16(0).U16(1).U16(2).ToArray());
+        => WireFraming.Encode((byte)TOKEN_ID.CHAT, new WireWriter().U16((ushort)CHAT_PACKET_CODE.CHAT).U32(key).U32(sequence).U64((ulong)DateTime.Now.Ticks).Text(command).U16((ushort)CHAT_PACKET_CODE.END).ToArray());
+    internal static byte[] ClearScreen() => WireFraming.Encode((byte)TOKEN_ID.SCREEN, new WireWriter().U16(GLOBAL_CONST.TEACHER_CASTER_POS).U16(1).U16(2).ToArray());
 
     internal static async Task<WirePacket?> ReadRoomPacketAsync(Stream stream, byte[] scratch, bool receiveAudio, CancellationToken cancellation)
     {
@@ -81,8 +81,8 @@ internal static class TeacherProtocol
         var token = scratch[0];
         var length = BinaryPrimitives.ReadInt32BigEndian(scratch.AsSpan(1, 4));
         // The length is checked before any allocation. Token 0 frames must carry exactly 4 bytes.
-        if (length < 0 || length > WireFraming.Maximum(token) || token == 0 && length != 4) throw new InvalidDataException("수신 패킷 크기가 잘못되었습니다.");
-        if (token == 10 || receiveAudio && token == 15)
+        if (length < 0 || length > WireFraming.Maximum(token) || token == (byte)TOKEN_ID.PING && length != 4) throw new InvalidDataException("수신 패킷 크기가 잘못되었습니다.");
+        if (token == (byte)TOKEN_ID.CHAT || receiveAudio && token == (byte)TOKEN_ID.AUDIO)
         {
             var payload = new byte[length];
             await stream.ReadExactlyAsync(payload, cancellation);
@@ -102,8 +102,8 @@ internal static class TeacherProtocol
         var reader = new WireReader(payload);
         var header = reader.U16();
         uint[] targets = [];
-        if (header == 2) { reader.U64(); targets = new uint[reader.U16()]; for (var i = 0; i < targets.Length; i++) targets[i] = reader.U32(); }
-        else if (header != 1) throw new InvalidDataException("강의 응답의 헤더가 올바르지 않습니다.");
+        if (header == (ushort)CHAT_PACKET_HEADER_CODE.HEADER_NORMAL) { reader.U64(); targets = new uint[reader.U16()]; for (var i = 0; i < targets.Length; i++) targets[i] = reader.U32(); }
+        else if (header != (ushort)CHAT_PACKET_HEADER_CODE.NO_HEADER) throw new InvalidDataException("강의 응답의 헤더가 올바르지 않습니다.");
         uint? key = null, failure = null; int? seconds = null; var close = false;
         // A header-1 reply has no target list and so applies to this client. A header-2 reply
         // applies only when its list holds this client's key. The key read by USER_LOGIN earlier
@@ -120,8 +120,8 @@ internal static class TeacherProtocol
                     // A login error returns at once and leaves the rest of the payload unread.
                     reader.Text(); var error = reader.U32(); if (error != 0) return new Reply(null, null, error, false);
                     key = reader.U32(); var user = reader.Text();
-                    if (reader.U8() != 10) throw new InvalidOperationException("강의 서버에서 주강사로 승인되지 않았습니다.");
-                    reader.U32(); var loginNickname = reader.Text(); reader.Text(); room.Login(key.Value, user, loginNickname); break;
+                    if (reader.U8() != (byte)USER_LEVEL_CODE.TEACHER) throw new InvalidOperationException("강의 서버에서 주강사로 승인되지 않았습니다.");
+                    reader.U32(); var title = reader.Text(); reader.Text(); room.Login(key.Value, user, title); break;
                 case CHAT_PACKET_CODE.ERROR_CODE:
                     var code = reader.U32(); if (Addressed() && code != 0) failure = code; break;
                 case CHAT_PACKET_CODE.CHAT:
@@ -134,7 +134,7 @@ internal static class TeacherProtocol
                     var notice = reader.Text(); if (Addressed()) room.UpdateNotice(notice); break;
                 case CHAT_PACKET_CODE.USER_INFO:
                     var participant = reader.U32(); var account = reader.Text(); var nickname = reader.Text();
-                    var role = reader.U8(); reader.U64(); var flags = reader.Bytes(32)[0];
+                    var role = reader.U8(); reader.U64(); var flags = reader.Bytes(GLOBAL_CONST.USER_FLAGS_COUNT)[0];
                     if (Addressed())
                         room.UpdateParticipant(new TeacherParticipant(participant, COMMON_COMPILE_CONST.GetAlias(account, nickname), role,
                             (flags & 0x80) != 0, (flags & 0x40) != 0, (flags & 0x10) != 0));
@@ -143,21 +143,21 @@ internal static class TeacherProtocol
                     if (participant == (key ?? knownKey) && (flags & 0x20) != 0) close = true;
                     break;
                 case CHAT_PACKET_CODE.LECTURE_INFO:
-                    var options = reader.Bytes(64); reader.Text(); if (Addressed()) room.UpdateOptions(options); break;
+                    var options = reader.Bytes(GLOBAL_CONST.LECTURE_FLAGS_COUNT); reader.Text(); if (Addressed()) room.UpdateOptions(options); break;
                 case CHAT_PACKET_CODE.SYS_MSG:
-                    var product = reader.Text(); if (Addressed()) room.HandleSystem(product); break;
+                    var message = reader.Text(); if (Addressed()) room.HandleSystem(message); break;
                 case CHAT_PACKET_CODE.SYS_COMMAND:
                     var sysCommand = reader.Text();
                     if (Addressed() && (sysCommand == "//LogOut" || sysCommand == "//CloseLecture")) close = true; break;
                 case CHAT_PACKET_CODE.CASTER_INFO:
-                    var slots = reader.U16(); if (slots != 16) throw new InvalidDataException("방송 슬롯 정보가 올바르지 않습니다.");
+                    var slots = reader.U16(); if (slots != GLOBAL_CONST.MAX_CASTER_COUNT) throw new InvalidDataException("방송 슬롯 정보가 올바르지 않습니다.");
                     var indexes = new uint[slots];
                     for (ushort slot = 0; slot < slots; slot++)
                     {
                         // A slot whose first destination byte has bit 0x80 clear is reported as
                         // uint.MaxValue instead of its active value. Each slot reaches
                         // casterChanged before the room receives the full array.
-                        var active = reader.U32(); var destinations = reader.Bytes(16); indexes[slot] = (destinations[0] & 0x80) is 0 ? uint.MaxValue : active;
+                        var active = reader.U32(); var destinations = reader.Bytes(GLOBAL_CONST.CASTER_FLAGS_COUNT); indexes[slot] = (destinations[0] & 0x80) is 0 ? uint.MaxValue : active;
                         if (Addressed() && casterChanged is not null) casterChanged(slot, indexes[slot]);
                     }
                     if (Addressed()) room.UpdateCasters(indexes); break;
@@ -201,7 +201,7 @@ public sealed record TeacherParticipant(uint Key, string Name, byte Role, bool C
     /// Key 0, a disconnected participant and roles 1 or 10 cannot be managed. Inviting additionally
     /// excludes roles 50 and 200.
     /// </summary>
-    public bool CanManage => Key != 0 && Connected && Role is not (1 or 10);
-    public bool CanInvite => CanManage && Role is not (50 or 200);
+    public bool CanManage => Key != 0 && Connected && Role is not ((byte)USER_LEVEL_CODE.SYSTEM or (byte)USER_LEVEL_CODE.TEACHER);
+    public bool CanInvite => CanManage && Role is not ((byte)USER_LEVEL_CODE.WATCHER or (byte)USER_LEVEL_CODE.STUDENT_WITHOUT_CAST);
     public override string ToString() => Name;
 }

@@ -34,7 +34,7 @@ public sealed class TeacherRoom
     /// Leaves out disconnected and Role 1 participants and clones the arrays, so callers can't
     /// change room state through a snapshot.
     /// </summary>
-    public TeacherRoomSnapshot? ReadSnapshot(int after = -1) { lock (gate) return after == revision ? null : new(self,title,notice,chatPermission,admissionPermission,whispersEnabled,participants.Values.Where(p=>p.Connected && p.Role!=1).OrderBy(p=>p.Role).ThenBy(p=>p.Name).ToArray(),(uint[])casters.Clone(),(BlockedParticipant[])blocked.Clone(),revision); }
+    public TeacherRoomSnapshot? ReadSnapshot(int after = -1) { lock (gate) return after == revision ? null : new(self,title,notice,chatPermission,admissionPermission,whispersEnabled,participants.Values.Where(p=>p.Connected && p.Role!=(byte)USER_LEVEL_CODE.SYSTEM).OrderBy(p=>p.Role).ThenBy(p=>p.Name).ToArray(),(uint[])casters.Clone(),(BlockedParticipant[])blocked.Clone(),revision); }
     public TeacherChatLine[] DrainMessages() { lock (gate){var output=messages.ToArray();messages.Clear();return output;} }
     public TeacherParticipant? Find(uint key) { lock (gate) return participants.GetValueOrDefault(key); }
     public bool CanWhisper(uint key) => WhisperTarget(key) is not null;
@@ -42,8 +42,8 @@ public sealed class TeacherRoom
     /// The name is returned only if it is non-blank, has no spaces and is unique among connected
     /// participants. Otherwise it would not pick out one person.
     /// </summary>
-    internal string? WhisperTarget(uint key) { lock (gate) { if (!whispersEnabled || key==self || participants.GetValueOrDefault(self)?.CanChat != true || !participants.TryGetValue(key,out var target) || !target.Connected || !target.ReceivesWhispers || target.Role==1 || string.IsNullOrWhiteSpace(target.Name) || target.Name.Contains(' ')) return null; return participants.Values.Count(p=>p.Connected && p.Name==target.Name)==1 ? target.Name : null; } }
-    internal void Login(uint key,string name,string lecture) { lock (gate){self=key;title=lecture;participants[key]=new(key,name,10,true,true,true);revision++;} }
+    internal string? WhisperTarget(uint key) { lock (gate) { if (!whispersEnabled || key==self || participants.GetValueOrDefault(self)?.CanChat != true || !participants.TryGetValue(key,out var target) || !target.Connected || !target.ReceivesWhispers || target.Role==(byte)USER_LEVEL_CODE.SYSTEM || string.IsNullOrWhiteSpace(target.Name) || target.Name.Contains(' ')) return null; return participants.Values.Count(p=>p.Connected && p.Name==target.Name)==1 ? target.Name : null; } }
+    internal void Login(uint key,string name,string lecture) { lock (gate){self=key;title=lecture;participants[key]=new(key,name,(byte)USER_LEVEL_CODE.TEACHER,true,true,true);revision++;} }
     internal void UpdateParticipant(TeacherParticipant participant) { lock (gate){participants[participant.Key]=participant;revision++;} }
     internal void UpdateCasters(uint[] value) { lock (gate){casters=value;revision++;} }
     /// <summary>
