@@ -68,14 +68,14 @@ internal static class VersionStr
     /// <summary>
     /// Equals SERVER_TOOL_MAGIC_CODE, and HOST_SERVER_VERSION is one higher.
     /// </summary>
-    public const int ROOT_SERVER_VERSION = 2053120032;
+    public const int ROOT_SERVER_VERSION = SERVER_TOOL_MAGIC_CODE;
     public const int HOST_SERVER_VERSION = 2053120033;
     public const string SERVER_PROGRAM_VERSION = "1.0.3";
     public const string PROGRAM_VERSION = "0.0.48";
     public const string BASIC_VERSION = "2027.0.0";
     public const string FULL_VERSION = "0.0.48";
     public const string CLIENT_VERSION = "0.0.48";
-    public const string REALSE_VERSION = "0.0.48";
+    public const string RELEASE_VERSION = "0.0.48";
 }
 
 internal enum USER_LEVEL_CODE : byte
