@@ -50,7 +50,7 @@ public sealed class ReceiverSession : IAsyncDisposable
             await socket.ConnectAsync(assigned.Server, lifetime.Token);
             using var opened = socket.GetStream();
             stream = opened;
-            var join = new WireWriter().U32(0x9D30_9ED6).U32(0x00019_965D).Text("2027.0.0")
+            var join = new WireWriter().U32(0x9D30_9ED6).U32(0x00019_965D).Text(VersionStr.BASIC_VERSION)
                 .Text(request.UserId).Text(request.Credential).U32(request.Role)
                 .Text(request.Nickname).Text(request.SiteCode).U32(request.LectureId)
                 .Text(request.Title).ToArray();
@@ -140,7 +140,7 @@ public sealed class ReceiverSession : IAsyncDisposable
         }
     }
 
-    static async Task<(IPEndPoint Server, string Signature)> ResolveAsync(JoinRequest request, CancellationToken cancellation)
+    static async Task<(IPEndPoint Server, string PublicHost)> ResolveAsync(JoinRequest request, CancellationToken cancellation)
     {
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         // The 15-second limit covers the whole root-server exchange, connecting included.
@@ -148,7 +148,7 @@ public sealed class ReceiverSession : IAsyncDisposable
         using TcpClient socket = new(request.RootEndpoint.AddressFamily) { NoDelay = true };
         await socket.ConnectAsync(request.RootEndpoint.Address, request.RootEndpoint.Port, timeout.Token);
         using var root = socket.GetStream();
-        var query = new WireWriter().U32(0x7A60_2020).U32(100029).Text("2027.0.0")
+        var query = new WireWriter().U32(VersionStr.ROOT_SERVER_VERSION).U32(100029).Text(VersionStr.BASIC_VERSION)
             .Text(request.UserId).Text(request.Credential).U32(request.Role)
             .Text(request.Nickname).Text(request.SiteCode).U32(request.LectureId)
             .Text(request.Title).ToArray();
@@ -171,9 +171,9 @@ public sealed class ReceiverSession : IAsyncDisposable
         IPEndPoint lecture = reader.Endpoint();
         // Any non-zero flag here rejects the assignment.
         if (reader.U8() != 0) throw new InvalidDataException("학생용 클라이언트입니다.");
-        string signature = reader.Text();
+        string publicHost = reader.Text();
         reader.End();
-        return (lecture, signature);
+        return (lecture, publicHost);
     }
 
     /// <summary>
@@ -252,15 +252,15 @@ public sealed class ReceiverSession : IAsyncDisposable
         // The sequence starts at 1 and is incremented atomically because sends come from several
         // threads.
         byte[] body = new WireWriter()
-            .U16(30).U32(State.Snapshot.UserKey)
+            .U16((ushort)CHAT_PACKET_CODE.CHAT).U32(State.Snapshot.UserKey)
             .U32(Interlocked.Increment(ref localSequence))
-            .U64((ulong)DateTime.Now.Ticks).Text(text).U16(0xFFFF).ToArray();
+            .U64((ulong)DateTime.Now.Ticks).Text(text).U16((ushort)CHAT_PACKET_CODE.END).ToArray();
         return SendAsync((byte)TOKEN_ID.LECTURE_CMD, body);
     }
 
     public Task RefreshAsync()
     {
-        byte[] body = new WireWriter().U16(101).U16(0xFFFF).ToArray();
+        byte[] body = new WireWriter().U16((ushort)CHAT_PACKET_CODE.SCREEN_REFRESH).U16((ushort)CHAT_PACKET_CODE.END).ToArray();
         return SendAsync((byte)TOKEN_ID.LECTURE_CMD, body);
     }
 
