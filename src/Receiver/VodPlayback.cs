@@ -28,7 +28,7 @@ public sealed class VodPlayback : IDisposable
         reader = new(input);
         try
         {
-            if (RecordingFormat.ReadText(reader) != "LANSALIN_VOD" || reader.ReadInt32() != 6) throw new InvalidDataException("LansaLin V6 녹화 파일이 아닙니다.");
+            if (RecordingFormat.ReadText(reader) != "LANSALIN_VOD" || reader.ReadInt32() != RecordingFormat.Version) throw new InvalidDataException("LansaLin V6 녹화 파일이 아닙니다.");
             RecordingFormat.ReadText(reader);
             Title = RecordingFormat.ReadText(reader);
             startTicks = DateTime.FromBinary(reader.ReadInt64()).Ticks; Duration = reader.ReadInt64();
@@ -36,10 +36,10 @@ public sealed class VodPlayback : IDisposable
             if (Duration < 0 || Duration > int.MaxValue || index != input.Length) throw new InvalidDataException("녹화 길이가 올바르지 않습니다.");
             keys = new (long, long)[RecordingFormat.ReadCount(reader, 1000000)];
             for (int i = 0; i < keys.Length; i++) keys[i] = (reader.ReadInt64(), reader.ReadInt64());
-            int names = RecordingFormat.ReadCount(reader, 100000);
-            for (int i = 0; i < names; i++) { this.names[reader.ReadUInt32()] = RecordingFormat.ReadText(reader); reader.ReadByte(); }
+            int nameCount = RecordingFormat.ReadCount(reader, 100000);
+            for (int i = 0; i < nameCount; i++) { names[reader.ReadUInt32()] = RecordingFormat.ReadText(reader); reader.ReadByte(); }
             // The final 20 bytes of the file are excluded from the record area.
-            start = input.Position; end = index - 20;
+            start = input.Position; end = index - RecordingFormat.FooterBytes;
             for (int i = 0; i < keys.Length; i++)
             {
                 (long time, long position) = keys[i];
@@ -91,7 +91,7 @@ public sealed class VodPlayback : IDisposable
             if (processed > 0 && System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds >= 12) return false;
             processed++;
             long recordStart = stream.Position;
-            if (end - recordStart < 17) throw new InvalidDataException("녹화 파일이 잘렸습니다.");
+            if (end - recordStart < RecordingFormat.RecordHeaderBytes) throw new InvalidDataException("녹화 파일이 잘렸습니다.");
             long past = reader.ReadInt64();
             // The time is only peeked, and the position is restored so ReadRecord sees the whole
             // record.
@@ -135,7 +135,7 @@ public sealed class VodPlayback : IDisposable
             case 2002: names[parser.U32()] = parser.Text(); break;
             case 2004:
                 int count = parser.U16();
-                if (count != 16) throw new InvalidDataException("녹화 음성 슬롯 정보가 올바르지 않습니다.");
+                if (count != GLOBAL_CONST.MAX_CASTER_COUNT) throw new InvalidDataException("녹화 음성 슬롯 정보가 올바르지 않습니다.");
                 for (ushort i = 0; i < count; i++)
                 {
                     if (parser.U32() != 1) throw new InvalidDataException("지원하지 않는 녹화 음성 슬롯 버전입니다.");
