@@ -13,7 +13,7 @@ public sealed class JoinRequest
     public string YouTubeChannel { get; private init; }
     public uint LectureId { get; private init; }
     public uint Role { get; private init; }
-    public System.Net.IPEndPoint RootEndpoint { get; private init; }
+    public IPEndPoint RootEndpoint { get; private init; }
 
     /// <summary>로그에 개인정보, 접속코드, 강의 위치가 출력되지 않도록 합니다.</summary>
     public override string ToString() => "LansaLin 학생 접속 요청";
@@ -43,7 +43,8 @@ public sealed class JoinRequest
         if (!IPAddress.TryParse(query["logip"], out var address) || !ushort.TryParse(query["logport"], out var port) ||
             port == 0 || !uint.TryParse(query["lectureid"], System.Globalization.NumberStyles.None,
             System.Globalization.CultureInfo.InvariantCulture, out var lectureId) || !uint.TryParse(query["level"], out var role) ||
-            role is not (100 or 110 or 200 or 254))
+            role is not ((uint)USER_LEVEL_CODE.STUDENT or (uint)USER_LEVEL_CODE.MOBILE or
+            (uint)USER_LEVEL_CODE.STUDENT_WITHOUT_CAST or (uint)USER_LEVEL_CODE.GUEST))
             throw new ArgumentException("학생용 강의 접속 정보가 올바르지 않습니다.");
         return new JoinRequest
         {
