@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 
 internal static class RecordingFormat {
-    internal const int Version = 6;
+    internal const int Version = GLOBAL_CONST.VOD_VERSION;
     internal const int MaxPacketBytes = 16 * 1024 * 1024;
     /// <summary>
     /// Per record: 8-byte time, 1-byte snapshot flag, 4-byte length and 4-byte checksum, 17 bytes

@@ -11,8 +11,8 @@ namespace LansaLin.Receiver;
 /// </summary>
 public sealed class AudioDecoder : IDisposable
 {
-    private readonly IntPtr[] decoders = new IntPtr[16];
-    private readonly uint[] casterKeys = Enumerable.Repeat(uint.MaxValue, 16).ToArray();
+    private readonly IntPtr[] decoders = new IntPtr[GLOBAL_CONST.MAX_CASTER_COUNT];
+    private readonly uint[] casterKeys = Enumerable.Repeat(uint.MaxValue, GLOBAL_CONST.MAX_CASTER_COUNT).ToArray();
     public event Action<ushort, short[]>? Samples;
     public event Action<ushort>? CasterReset;
 
@@ -54,7 +54,7 @@ public sealed class AudioDecoder : IDisposable
         if (codec != 1) throw new InvalidDataException("지원하지 않는 음성 형식입니다.");
         if (decoders[caster] == IntPtr.Zero)
         {
-            decoders[caster] = Native.opus_decoder_create(48_000, 1, out var error);
+            decoders[caster] = Native.opus_decoder_create(CLIENT_AUDIO_CONST.SAMPLE_RATE, CLIENT_AUDIO_CONST.CHANNELS, out var error);
             if (error != 0 || decoders[caster] == IntPtr.Zero) throw new InvalidOperationException("Opus 초기화 실패");
         }
         var offset = 0;
@@ -65,7 +65,7 @@ public sealed class AudioDecoder : IDisposable
             if (length <= 0 || length > data.Length - offset || length > 64 * 1024) throw new InvalidDataException("Opus 조각 크기가 잘못되었습니다.");
             var packet = data.AsSpan(offset, length).ToArray(); offset += length;
             // Room for 120 ms at 48 kHz mono, 5760 samples, the longest frame Opus decodes.
-            var pcm = new short[48_000 / 1000 * 120];
+            var pcm = new short[CLIENT_AUDIO_CONST.SAMPLE_RATE / 1000 * 120];
             var count = Native.opus_decode(decoders[caster], packet, packet.Length, pcm, pcm.Length, 0);
             if (count < 0) throw new InvalidDataException("Opus 복원 실패");
             // Only the decoded count is passed on, in a fresh array per packet.

@@ -57,7 +57,7 @@ public sealed class LectureState
         {
             lock (gate)
                 return new(userKey, ready, participants.GetValueOrDefault(userKey)?.CanChat == true, title, notice,
-                    participants.Values.Where(p => p.Connected && p.Role != 1).OrderBy(p => p.Role).ThenBy(p => p.Name).ToArray());
+                    participants.Values.Where(p => p.Connected && p.Role != (byte)USER_LEVEL_CODE.SYSTEM).OrderBy(p => p.Role).ThenBy(p => p.Name).ToArray());
         }
     }
 
@@ -82,8 +82,8 @@ public sealed class LectureState
         var reader = new WireReader(payload);
         var header = reader.U16();
         uint[] targets = [];
-        if (header == 2) { reader.U64(); targets = new uint[reader.U16()]; for (var i = 0; i < targets.Length; i++) targets[i] = reader.U32(); }
-        else if (header != 1) throw new InvalidDataException("강의 응답의 헤더가 올바르지 않습니다.");
+        if (header == (ushort)CHAT_PACKET_HEADER_CODE.HEADER_NORMAL) { reader.U64(); targets = new uint[reader.U16()]; for (var i = 0; i < targets.Length; i++) targets[i] = reader.U32(); }
+        else if (header != (ushort)CHAT_PACKET_HEADER_CODE.NO_HEADER) throw new InvalidDataException("강의 응답의 헤더가 올바르지 않습니다.");
         var me = Snapshot.UserKey;
         var addressed = targets.Length == 0 || targets.Contains(me);
         var changed = false;
@@ -106,7 +106,7 @@ public sealed class LectureState
                     break;
                 case CHAT_PACKET_CODE.USER_INFO:
                     var key = reader.U32(); var account = reader.Text(); var nickname = reader.Text();
-                    var role = reader.U8(); reader.U64(); var flags = reader.Bytes(32)[0];
+                    var role = reader.U8(); reader.U64(); var flags = reader.Bytes(GLOBAL_CONST.USER_FLAGS_COUNT)[0];
                     if (addressed)
                     {
                         lock (gate) participants[key] = new(key, COMMON_COMPILE_CONST.GetAlias(account, nickname), role,
@@ -116,7 +116,7 @@ public sealed class LectureState
                     if (key == me && (flags & 0x20) != 0) raised.Add(() => SystemCommand?.Invoke("//LogOut"));
                     break;
                 case CHAT_PACKET_CODE.LECTURE_INFO:
-                    var options = reader.Bytes(64); reader.Text();
+                    var options = reader.Bytes(GLOBAL_CONST.LECTURE_FLAGS_COUNT); reader.Text();
                     if (addressed) { lock (gate) whispersEnabled = (options[1] & 0x80) != 0; changed = true; }
                     break;
                 case CHAT_PACKET_CODE.SYS_MSG:
@@ -130,10 +130,10 @@ public sealed class LectureState
                     if (addressed) raised.Add(() => SystemCommand?.Invoke(command));
                     break;
                 case CHAT_PACKET_CODE.CASTER_INFO:
-                    if (reader.U16() != 16) throw new InvalidDataException("방송 슬롯 정보가 올바르지 않습니다.");
-                    for (ushort slot = 0; slot < 16; slot++)
+                    if (reader.U16() != GLOBAL_CONST.MAX_CASTER_COUNT) throw new InvalidDataException("방송 슬롯 정보가 올바르지 않습니다.");
+                    for (ushort slot = 0; slot < GLOBAL_CONST.MAX_CASTER_COUNT; slot++)
                     {
-                        var active = reader.U32(); var caster = (reader.Bytes(16)[0] & 0x80) is 0 ? uint.MaxValue : active;
+                        var active = reader.U32(); var caster = (reader.Bytes(GLOBAL_CONST.CASTER_FLAGS_COUNT)[0] & 0x80) is 0 ? uint.MaxValue : active;
                         var index = slot;
                         if (addressed) raised.Add(() => Caster?.Invoke(index, caster));
                     }
@@ -173,7 +173,7 @@ public sealed class LectureState
         lock (gate)
         {
             if (!whispersEnabled || key == userKey || participants.GetValueOrDefault(userKey)?.CanChat != true ||
-                !participants.TryGetValue(key, out var target) || !target.Connected || !target.ReceivesWhispers || target.Role == 1 ||
+                !participants.TryGetValue(key, out var target) || !target.Connected || !target.ReceivesWhispers || target.Role == (byte)USER_LEVEL_CODE.SYSTEM ||
                 string.IsNullOrWhiteSpace(target.Name) || target.Name.Contains(' ')) return false;
             return participants.Values.Count(p => p.Connected && p.Name == target.Name) == 1;
         }

@@ -8,7 +8,7 @@ public sealed class MicrophoneEncoder : IDisposable
     private IntPtr encoder;
     public MicrophoneEncoder()
     {
-        encoder = opus_encoder_create(48_000, 1, 2048 /* OPUS_APPLICATION_VOIP */, out var error);
+        encoder = opus_encoder_create(CLIENT_AUDIO_CONST.SAMPLE_RATE, CLIENT_AUDIO_CONST.CHANNELS, 2048 /* OPUS_APPLICATION_VOIP */, out var error);
         if (error != 0 || encoder == IntPtr.Zero) throw new InvalidOperationException("마이크 인코더 초기화 실패");
     }
 
@@ -18,7 +18,7 @@ public sealed class MicrophoneEncoder : IDisposable
     /// </summary>
     public byte[] Encode(short[] samples, ushort slot)
     {
-        if (samples.Length != 20 * 48_000 / 1000 || slot == 0 || slot >= 16) throw new ArgumentException("마이크 프레임이 잘못되었습니다.");
+        if (samples.Length != 20 * CLIENT_AUDIO_CONST.SAMPLE_RATE / 1000 || slot == 0 || slot >= GLOBAL_CONST.MAX_CASTER_COUNT) throw new ArgumentException("마이크 프레임이 잘못되었습니다.");
         ObjectDisposedException.ThrowIf(encoder == IntPtr.Zero, this);
         var buffer = new byte[4000];
         var size = opus_encode(encoder, samples, 960, buffer, buffer.Length);

@@ -9,9 +9,9 @@ namespace LansaLin.Receiver;
 public sealed class PcmMixer
 {
     private readonly object gate = new();
-    private readonly short[][] buffers = Enumerable.Range(0, 16).Select(_ => new short[48_000]).ToArray();
-    private readonly int[] heads = new int[16], counts = new int[16];
-    private readonly bool[] primed = new bool[16];
+    private readonly short[][] buffers = Enumerable.Range(0, GLOBAL_CONST.MAX_CASTER_COUNT).Select(_ => new short[CLIENT_AUDIO_CONST.SAMPLE_RATE]).ToArray();
+    private readonly int[] heads = new int[GLOBAL_CONST.MAX_CASTER_COUNT], counts = new int[GLOBAL_CONST.MAX_CASTER_COUNT];
+    private readonly bool[] primed = new bool[GLOBAL_CONST.MAX_CASTER_COUNT];
 
     public void Add(ushort caster, short[] samples)
     {

@@ -50,7 +50,7 @@ public sealed class ScreenDecoder
                 var header = reader.U32();
                 // Bit 0x20000000 means the last 16 bytes are secondary data; with fewer than 16
                 // bytes left, Bytes gets a negative count and throws.
-                var secondaryLength = (header & 0x20000000U) != 0 ? 16 : 0;
+                var secondaryLength = (header & SCREEN_CONST.SC_TYPE_MD5) != 0 ? GLOBAL_CONST.MD5_LENGTH : 0;
                 var bits = reader.Bytes(reader.Remaining - secondaryLength);
                 if (bits.Length > 4096) throw new InvalidDataException("화면 블록이 너무 큽니다.");
                 var secondary = secondaryLength == 0 ? null : reader.Bytes(secondaryLength);
@@ -122,15 +122,15 @@ public sealed class ScreenDecoder
         {
             // The low byte is the tile column and the high byte the row, in 32-pixel steps: index
             // 0x0203 gives x=96, y=64.
-            var x = (index & 0xFF) * 32;
-            var y = (index >> 8) * 32;
+            var x = (index & 0xFF) * SCREEN_CONST.BLOCK_SIZE;
+            var y = (index >> 8) * SCREEN_CONST.BLOCK_SIZE;
             if (x >= width || y >= height) throw new InvalidDataException("화면 블록 좌표가 잘못되었습니다.");
             // Edge tiles are clipped: with width 1000, x=992 leaves 8 columns.
-            var actualWidth = Math.Min(32, width - x);
-            var actualHeight = Math.Min(32, height - y);
+            var actualWidth = Math.Min(SCREEN_CONST.BLOCK_SIZE, width - x);
+            var actualHeight = Math.Min(SCREEN_CONST.BLOCK_SIZE, height - y);
             // Bit 0x40000000 selects 16-bit 5-6-5 pixels; otherwise 3 bytes per pixel in B, G, R
             // order.
-            var bytesPerPixel = (block.Header & 0x40000000U) != 0 ? 2 : 3;
+            var bytesPerPixel = (block.Header & SCREEN_CONST.SC_TYPE_16BIT) != 0 ? 2 : 3;
             byte[] unpacked;
             try { unpacked = PackLib.Unpack(new PackLib.UnpackStruct(block.Header, block.Bits, block.Secondary), actualWidth * actualHeight); }
             catch (Exception exception) when (exception is ArgumentException or IndexOutOfRangeException)
@@ -166,5 +166,5 @@ public sealed class ScreenDecoder
     /// </summary>
     private void Publish() => FrameReady?.Invoke(new(width, height, (byte[])pixels.Clone()));
     private static void ValidateSize(int w, int h)
-    { if (w <= 0 || h <= 0 || w > 8192 || h > 8192) throw new InvalidDataException("화면 크기가 지원 범위를 벗어났습니다."); }
+    { if (w <= 0 || h <= 0 || w > SCREEN_CONST.MAX_WIDTH || h > SCREEN_CONST.MAX_HEIGHT) throw new InvalidDataException("화면 크기가 지원 범위를 벗어났습니다."); }
 }

@@ -30,7 +30,7 @@ public sealed class WhiteboardState
             // ARROW (8) is rejected.
             if ((code & 0x100) != 0)
             {
-                if ((code & 0xff) > 8) throw new InvalidDataException("판서 도구가 잘못되었습니다.");
+                if ((code & 0xff) > (byte)DrawStyleType.ARROW) throw new InvalidDataException("판서 도구가 잘못되었습니다.");
                 // Coordinates are cast to short so values above 32767 arrive as negatives.
                 start = new WhiteboardEvent(code, (short)r.U16(), (short)r.U16(), r.U8(), r.U32());
                 stroke.Clear(); stroke.Add(new(start.X, start.Y));
@@ -52,7 +52,7 @@ public sealed class WhiteboardState
                             // Keep the origin and replace the moving endpoint instead of
                             // appending the current cursor. This prevents straight-line
                             // tools from leaving the path traveled by the live preview.
-                            if ((start.Code & 0xff) != 1 && stroke.Count > 1) stroke[1] = point;
+                            if ((start.Code & 0xff) != (byte)DrawStyleType.FOLLOW && stroke.Count > 1) stroke[1] = point;
                             else stroke.Add(point);
                             // Code 4 commits the stroke. Code 3 only updates the preview.
                             if (code == 4) { shapes.Add(Current()); start = null; stroke.Clear(); }

@@ -14,10 +14,10 @@ public static class WireFraming
     /// </summary>
     public static int Maximum(byte token) => token switch
     {
-        0 => 4,
-        15 => 1024 * 1024,
-        25 => 272 * 1024 * 1024,
-        10 or 20 or 30 or 210 or 211 => 16 * 1024 * 1024,
+        (byte)TOKEN_ID.PING => 4,
+        (byte)TOKEN_ID.AUDIO => 1024 * 1024,
+        (byte)TOKEN_ID.SCREEN => 272 * 1024 * 1024,
+        (byte)TOKEN_ID.CHAT or (byte)TOKEN_ID.VIDEO or (byte)TOKEN_ID.WHITEBOARD or (byte)TOKEN_ID.MANAGER or (byte)TOKEN_ID.MANAGER_ACK => 16 * 1024 * 1024,
         _ => throw new InvalidDataException("지원하지 않는 패킷 종류입니다.")
     };
 
@@ -29,7 +29,7 @@ public static class WireFraming
         var length = BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(1));
         var maximum = Maximum(header[0]);
         // Token 0 must carry exactly 4 bytes.
-        if (length < 0 || length > maximum || (header[0] == 0 && length != 4))
+        if (length < 0 || length > maximum || (header[0] == (byte)TOKEN_ID.PING && length != 4))
             throw new InvalidDataException("수신 패킷 크기가 잘못되었습니다.");
         // The buffer is allocated only after the size check, so a header cannot demand more than
         // the token's maximum.
