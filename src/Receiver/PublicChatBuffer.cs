@@ -1,7 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using System.Net.WebSockets;
-using System.Text.Json;
-
 namespace LansaLin.Receiver;
 
 /// <summary>
@@ -10,8 +6,7 @@ namespace LansaLin.Receiver;
 /// </summary>
 internal sealed record PublicChatUpdate(
     ChatMessage? Message = null,
-    uint? RemoveSender = null) :
-        IEquatable<PublicChatUpdate>;
+    uint? RemoveSender = null);
 
 internal sealed class PublicChatBuffer
 {
