@@ -15,19 +15,19 @@ internal static class ChatMessageText
     /// Each regex match is capped at 100 ms. A timeout throws RegexMatchTimeoutException, which
     /// Create turns into the plain-text fallback.
     /// </summary>
-    private static readonly System.TimeSpan Limit = System.TimeSpan.FromMilliseconds(100);
+    private static readonly TimeSpan Limit = TimeSpan.FromMilliseconds(100);
     /// <summary>
     /// Every character lands in some token: a complete tag, a run of text, or a lone "&lt;" with no
     /// closing "&gt;". A lone "&lt;" is later shown as text.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex Tokens =
-        new(@"<[^>]*>|[^<]+|<", System.Text.RegularExpressions.RegexOptions.None, Limit);
-    private static readonly System.Text.RegularExpressions.Regex Tag =
-        new(@"^<\s*(/?)([a-zA-Z][a-zA-Z0-9]*)", System.Text.RegularExpressions.RegexOptions.None, Limit);
-    private static readonly System.Text.RegularExpressions.Regex Attributes =
-        new(@"([\w-]+)\s*=\s*(?:'([^']*)'|""([^""]*)""|([^\s>]+))", System.Text.RegularExpressions.RegexOptions.None, Limit);
-    private static readonly System.Text.RegularExpressions.Regex PointSize =
-        new(@"(?:^|;)\s*font-size\s*:\s*([\d.]+)pt\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase, Limit);
+    private static readonly Regex Tokens =
+        new(@"<[^>]*>|[^<]+|<", RegexOptions.None, Limit);
+    private static readonly Regex Tag =
+        new(@"^<\s*(/?)([a-zA-Z][a-zA-Z0-9]*)", RegexOptions.None, Limit);
+    private static readonly Regex Attributes =
+        new(@"([\w-]+)\s*=\s*(?:'([^']*)'|""([^""]*)""|([^\s>]+))", RegexOptions.None, Limit);
+    private static readonly Regex PointSize =
+        new(@"(?:^|;)\s*font-size\s*:\s*([\d.]+)pt\b", RegexOptions.IgnoreCase, Limit);
 
     internal static TextBlock Create(string message)
     {
@@ -42,10 +42,10 @@ internal static class ChatMessageText
             text.Inlines.Add(root);
             // The root entry has an empty name, which no parsed tag name can equal, so closing
             // tags never pop it.
-            var stack = new System.Collections.Generic.Stack<(string Name, Span Span)>();
+            var stack = new Stack<(string Name, Span Span)>();
             stack.Push(("", root));
             var count = 0;
-            foreach (System.Text.RegularExpressions.Match token in
+            foreach (Match token in
                 Tokens.Matches(message ?? ""))
             {
                 // More than 4096 tokens drops styling for the whole message rather than showing
@@ -91,7 +91,7 @@ internal static class ChatMessageText
                     ApplyFont(scoped, item, text);
                 stack.Peek().Span.Inlines.Add(scoped);
                 // A self-closing tag adds an empty span and opens no scope.
-                if (!item.EndsWith("/>", System.StringComparison.Ordinal))
+                if (!item.EndsWith("/>", StringComparison.Ordinal))
                     stack.Push((name, scoped));
             }
             return text;
@@ -105,15 +105,15 @@ internal static class ChatMessageText
     private static void ApplyFont(Span span, string tag, TextBlock text)
     {
         // Names compare case-insensitively, and a repeated attribute keeps its last value.
-        var attributes = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
-        foreach (System.Text.RegularExpressions.Match pair in Attributes.Matches(tag))
+        var attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (Match pair in Attributes.Matches(tag))
             attributes[pair.Groups[1].Value] = WebUtility.HtmlDecode(
                 pair.Groups[2].Success ? pair.Groups[2].Value : pair.Groups[3].Success
                     ? pair.Groups[3].Value : pair.Groups[4].Value);
         if (attributes.TryGetValue("color", out var color))
         {
             // Bare hex such as "ff0000" gets a "#". Other forms reach Color.TryParse unchanged.
-            if (color.Length is 6 or 8 && color.All(System.Uri.IsHexDigit))
+            if (color.Length is 6 or 8 && color.All(Uri.IsHexDigit))
                 color = "#" + color;
             if (Color.TryParse(color, out var parsed))
                 span.Foreground = new SolidColorBrush(parsed);
@@ -139,7 +139,7 @@ internal static class ChatMessageText
             span.FontSize = points * 96.0 / 72.0;
             // Line height belongs to the whole TextBlock and only grows, so one large span spaces
             // every line.
-            text.LineHeight = System.Math.Max(
+            text.LineHeight = Math.Max(
                 text.LineHeight, span.FontSize * 1.5);
         }
     }
