@@ -85,12 +85,12 @@ internal static class MacAppearance
         {
             new Path
             {
-                Fill = Avalonia.Media.Brushes.Red,
+                Fill = Brushes.Red,
                 Data = Geometry.Parse("M23.5,7 A3,3 0 0 0 21.4,4.9 C19.5,4.4 12,4.4 12,4.4 C12,4.4 4.5,4.4 2.6,4.9 A3,3 0 0 0 0.5,7 A33,33 0 0 0 0,12 A33,33 0 0 0 0.5,17 A3,3 0 0 0 2.6,19.1 C4.5,19.6 12,19.6 12,19.6 C12,19.6 19.5,19.6 21.4,19.1 A3,3 0 0 0 23.5,17 A33,33 0 0 0 24,12 A33,33 0 0 0 23.5,7 Z")
             },
             new Path
             {
-                Fill = Avalonia.Media.Brushes.White,
+                Fill = Brushes.White,
                 Data = Geometry.Parse("M9.6,15.4 L15.9,12 L9.6,8.6 Z")
             }
         } };
@@ -123,10 +123,10 @@ internal static class MacAppearance
     {
         // A quiet frame that tracks focus tells the user which window is active.
         var border = new Border { Child = content, BorderThickness = new Thickness(1),
-            BorderBrush = Avalonia.Media.Brushes.LightGray };
+            BorderBrush = Brushes.LightGray };
         // The border starts LightGray, the inactive colour, until the window raises Activated.
-        window.Activated += (_, _) => border.BorderBrush = Avalonia.Media.Brushes.Gray;
-        window.Deactivated += (_, _) => border.BorderBrush = Avalonia.Media.Brushes.LightGray;
+        window.Activated += (_, _) => border.BorderBrush = Brushes.Gray;
+        window.Deactivated += (_, _) => border.BorderBrush = Brushes.LightGray;
         return border;
     }
 
@@ -146,7 +146,7 @@ internal static class MacAppearance
         } });
         window.Styles.Add(new Style(selector => selector.OfType<Button>().Class("quiet")) { Setters =
         {
-            new Setter(TemplatedControl.BackgroundProperty, Avalonia.Media.Brushes.White),
+            new Setter(TemplatedControl.BackgroundProperty, Brushes.White),
             new Setter(TemplatedControl.BorderBrushProperty, Line),
             new Setter(TemplatedControl.ForegroundProperty, Ink)
         } });
@@ -154,15 +154,15 @@ internal static class MacAppearance
         // minimum of 32.
         window.Styles.Add(new Style(selector => selector.OfType<Button>().Class("tool")) { Setters =
         {
-            new Setter(TemplatedControl.BackgroundProperty, Avalonia.Media.Brushes.Transparent),
-            new Setter(TemplatedControl.BorderBrushProperty, Avalonia.Media.Brushes.Transparent),
+            new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
+            new Setter(TemplatedControl.BorderBrushProperty, Brushes.Transparent),
             new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
             new Setter(Layoutable.WidthProperty, 34.0),
             new Setter(Layoutable.HeightProperty, 34.0),
             new Setter(ContentControl.HorizontalContentAlignmentProperty,
-                Avalonia.Layout.HorizontalAlignment.Center),
+                HorizontalAlignment.Center),
             new Setter(ContentControl.VerticalContentAlignmentProperty,
-                Avalonia.Layout.VerticalAlignment.Center)
+                VerticalAlignment.Center)
         } });
         // Must come after the "tool" style, or its transparent background would hide the selection
         // tint.

@@ -213,7 +213,7 @@ internal sealed class ShareRegionInk
     private Drawing current = new(0, System.Collections.Immutable.ImmutableDictionary<int, System.Collections.Immutable.ImmutableArray<Run>>.Empty);
     internal uint Color { get; set; } = 0xFFFF0000;
     internal int Width { get; set; } = 3;
-    private readonly System.Collections.Generic.LinkedList<System.Collections.Immutable.ImmutableDictionary<int, System.Collections.Immutable.ImmutableArray<Run>>> history = new();
+    private readonly LinkedList<System.Collections.Immutable.ImmutableDictionary<int, System.Collections.Immutable.ImmutableArray<Run>>> history = new();
     /// <summary>
     /// Left is inclusive and Right is exclusive.
     /// </summary>

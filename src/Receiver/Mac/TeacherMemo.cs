@@ -16,7 +16,7 @@ sealed class TeacherMemo : Canvas
     readonly TextBox editor;
     readonly Flyout formatMenu;
     Point position = new(350, 12), dragStart, dragPosition;
-    global::Avalonia.Input.IPointer? drag;
+    Avalonia.Input.IPointer? drag;
     bool captureQueued;
 
     internal event Action<Memo?>? Changed;
@@ -33,11 +33,11 @@ sealed class TeacherMemo : Canvas
         };
         IsVisible = false;
         ClipToBounds = true;
-        ScrollViewer.SetVerticalScrollBarVisibility(editor, global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto);
+        ScrollViewer.SetVerticalScrollBarVisibility(editor, Avalonia.Controls.Primitives.ScrollBarVisibility.Auto);
 
-        var move = new Border { Background = Brushes.Transparent, Cursor = new global::Avalonia.Input.Cursor(global::Avalonia.Input.StandardCursorType.SizeAll) };
+        var move = new Border { Background = Brushes.Transparent, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.SizeAll) };
         var close = MacAppearance.Tool("메모 닫기", "M5,5 L15,15 M15,5 L5,15");
-        close.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right;
+        close.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
         close.Click += (_, _) => Close();
         var format = MacAppearance.Tool("글자 서식", "M3,16 L8,4 L13,16 M5,12 H11 M13,9 H19 M16,9 V17");
         format.Flyout = formatMenu = BuildFormatMenu();
@@ -52,7 +52,7 @@ sealed class TeacherMemo : Canvas
         bar.Children.Add(format);
         bar.Children.Add(close);
         var surface = new DockPanel { LastChildFill = true };
-        DockPanel.SetDock(bar, global::Avalonia.Controls.Dock.Top);
+        DockPanel.SetDock(bar, Dock.Top);
         surface.Children.Add(bar);
         surface.Children.Add(editor);
         card = new Border { Width = 200, Height = 200, Background = Brushes.White, BorderBrush = Brushes.Gainsboro, BorderThickness = new Thickness(1), Child = surface };
@@ -109,12 +109,12 @@ sealed class TeacherMemo : Canvas
             Text = FontFamily.Default.Name,
             Watermark = "글꼴 이름",
             MaxLength = 120,
-            VerticalContentAlignment = global::Avalonia.Layout.VerticalAlignment.Center
+            VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center
         };
         var size = new ComboBox { Name = "TeacherTextSize", ItemsSource = new[] { 10, 12, 13, 14, 18, 24, 32, 48, 64, 96 }, SelectedItem = 13 };
         var bold = new CheckBox { Content = "굵게" };
         var italic = new CheckBox { Content = "기울임" };
-        var color = new TextBox { Name = "TeacherTextColor", Text = "#000000", MaxLength = 7, VerticalContentAlignment = global::Avalonia.Layout.VerticalAlignment.Center };
+        var color = new TextBox { Name = "TeacherTextColor", Text = "#000000", MaxLength = 7, VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
         family.TextChanged += (_, _) =>
         {
             if (string.IsNullOrWhiteSpace(family.Text))
@@ -142,13 +142,13 @@ sealed class TeacherMemo : Canvas
         color.TextChanged += (_, _) =>
         {
             // Partly typed colours are ignored; only a full value such as "#1A2B3C" is applied.
-            if (color.Text is { Length: 7 } value && Avalonia.Media.Color.TryParse(value, out var rgb))
+            if (color.Text is { Length: 7 } value && Color.TryParse(value, out var rgb))
             {
                 editor.Foreground = new SolidColorBrush(rgb);
                 QueueCapture();
             }
         };
-        var menu = new Flyout { Placement = global::Avalonia.Controls.PlacementMode.BottomEdgeAlignedLeft };
+        var menu = new Flyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
         var panel = new StackPanel { Width = 210, Spacing = 8 };
         panel.Children.Add(TeacherAppearance.Caption("글꼴"));
         panel.Children.Add(family);
@@ -160,9 +160,9 @@ sealed class TeacherMemo : Canvas
         panel.Children.Add(color);
         menu.Content = panel;
         menu.FlyoutPresenterClasses.Add("teacher-text-options");
-        Styles.Add(new global::Avalonia.Styling.Style(static s => s.OfType<FlyoutPresenter>().Class("teacher-text-options"))
+        Styles.Add(new Style(static s => s.OfType<FlyoutPresenter>().Class("teacher-text-options"))
         {
-            Setters = { new global::Avalonia.Styling.Setter(global::Avalonia.Controls.Primitives.TemplatedControl.CornerRadiusProperty, new global::Avalonia.CornerRadius(0)) }
+            Setters = { new Setter(Avalonia.Controls.Primitives.TemplatedControl.CornerRadiusProperty, new CornerRadius(0)) }
         });
         return menu;
     }
@@ -203,7 +203,7 @@ sealed class TeacherMemo : Canvas
         captureQueued = true;
         // Background priority lets several edits in one burst share a single capture, taken after
         // layout has settled.
-        global::Avalonia.Threading.Dispatcher.UIThread.Post(Capture, global::Avalonia.Threading.DispatcherPriority.Background);
+        Avalonia.Threading.Dispatcher.UIThread.Post(Capture, Avalonia.Threading.DispatcherPriority.Background);
     }
 
     void Capture()
@@ -216,11 +216,11 @@ sealed class TeacherMemo : Canvas
         // Fractional bounds round up so no edge pixel is lost. For example, a card 199.5 wide
         // gives a 200-pixel-wide image.
         var size = new PixelSize((int)Math.Ceiling(card.Bounds.Width), (int)Math.Ceiling(card.Bounds.Height));
-        using var target = new global::Avalonia.Media.Imaging.RenderTargetBitmap(size);
+        using var target = new Avalonia.Media.Imaging.RenderTargetBitmap(size);
         target.Render(card);
-        using var bitmap = new global::Avalonia.Media.Imaging.WriteableBitmap(size, new global::Avalonia.Vector(96, 96), global::Avalonia.Platform.PixelFormat.Bgra8888, global::Avalonia.Platform.AlphaFormat.Premul);
+        using var bitmap = new Avalonia.Media.Imaging.WriteableBitmap(size, new Vector(96, 96), Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Premul);
         using var locked = bitmap.Lock();
-        target.CopyPixels(locked, global::Avalonia.Platform.AlphaFormat.Premul);
+        target.CopyPixels(locked, Avalonia.Platform.AlphaFormat.Premul);
         // Bgra8888 uses 4 bytes per pixel, so a 200-pixel row is 800 bytes. RowBytes may include
         // padding, so rows are copied one at a time into a tightly packed buffer.
         int stride = size.Width * 4;

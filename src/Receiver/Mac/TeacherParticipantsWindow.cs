@@ -84,7 +84,7 @@ internal sealed class TeacherParticipantsWindow : Window
 
     private Control BuildParticipantPanel()
     {
-        roster.Background = Brushes.White; target.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
+        roster.Background = Brushes.White; target.TextTrimming = TextTrimming.CharacterEllipsis;
         var actions = new StackPanel { Spacing = 6 };
         actions.Children.Add(target); actions.Children.Add(whisper); actions.Children.Add(voice);
         actions.Children.Add(chat); actions.Children.Add(assistant); actions.Children.Add(filter);

@@ -136,7 +136,7 @@ internal sealed class TeacherWindow : Window
     {
         var title = TeacherAppearance.Heading("LansaLin");
         title.FontSize = 16;
-        lectureName.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
+        lectureName.TextTrimming = TextTrimming.CharacterEllipsis;
         var top = new Grid
         {
             ColumnDefinitions = new("Auto,*,Auto"),
@@ -147,7 +147,7 @@ internal sealed class TeacherWindow : Window
         // Three version parts, e.g. "1.2.3".
         brand.Children.Add(TeacherAppearance.Caption(typeof(TeacherWindow).Assembly.GetName().Version!.ToString(3)));
         top.Children.Add(brand);
-        teacherName.MaxWidth = 160; teacherName.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
+        teacherName.MaxWidth = 160; teacherName.TextTrimming = TextTrimming.CharacterEllipsis;
         var session = new Grid
         {
             ColumnDefinitions = new("Auto,Auto,*"),
