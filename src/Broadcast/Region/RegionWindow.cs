@@ -1,11 +1,8 @@
-using System.Runtime.InteropServices;
-using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 
 namespace LansaLin.Broadcast.Region;
 

@@ -1,8 +1,4 @@
-using System.Collections.Concurrent;
-using System.Net.WebSockets;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 
 namespace LansaLin.Receiver.Mac;
 

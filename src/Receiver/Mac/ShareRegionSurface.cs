@@ -1,11 +1,8 @@
-using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Media;
-using Avalonia.Platform;
 using LansaLin.Broadcast.Region;
 using PixelPoint = Avalonia.PixelPoint;
 

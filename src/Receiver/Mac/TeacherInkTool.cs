@@ -1,9 +1,3 @@
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
-using Avalonia.Interactivity;
-using Avalonia.Layout;
-
 namespace LansaLin.Receiver.Mac;
 
 /// <summary>

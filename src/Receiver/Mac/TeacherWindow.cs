@@ -1,9 +1,7 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Layout;
-using Avalonia.Interactivity;
 using LansaLin.Broadcast.Region;
 using LansaLin.Broadcast.Transport;
 
