@@ -89,7 +89,7 @@ internal static partial class ObjectiveC
     private static unsafe nint AllocateDescriptor()
     {
         // On 64-bit, Block is 8+4+4+8+8+8 = 40 bytes, so word 1 holds 40.
-        ulong* value = (ulong*)NativeMemory.AllocZeroed(2, (nuint)sizeof(ulong));
+        ulong* value = (ulong*)NativeMemory.AllocZeroed(2, sizeof(ulong));
         value[1] = (ulong)sizeof(Block);
         return (nint)value;
     }

@@ -225,7 +225,7 @@ sealed class TeacherMemo : Canvas
         int stride = size.Width * 4;
         var pixels = new byte[stride * size.Height];
         for (int row = 0; row < size.Height; ++row)
-            System.Runtime.InteropServices.Marshal.Copy((nint)locked.Address + row * (nint)locked.RowBytes, pixels, row * stride, stride);
+            System.Runtime.InteropServices.Marshal.Copy(locked.Address + row * (nint)locked.RowBytes, pixels, row * stride, stride);
         // The position is truncated to whole pixels, and null is reserved for "memo closed".
         Changed?.Invoke(new Memo(new PixelPoint((int)position.X, (int)position.Y), size.Width, size.Height, pixels));
     }
