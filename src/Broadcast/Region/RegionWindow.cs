@@ -308,8 +308,7 @@ internal sealed class RegionWindow : Window
     private async Task TakeFrameAsync()
     {
         // The target is read once, so the capture uses the display chosen when the request began.
-        var raw = display.SelectedItem;
-        if (raw is not DisplayChoice target)
+        if (display.SelectedItem is not DisplayChoice target)
         {
             return;
         }

@@ -68,8 +68,7 @@ internal sealed class TeacherChat : IDisposable
             if (change.Property == TextBlock.TextProperty)
                 status.IsVisible = !string.IsNullOrWhiteSpace(status.Text);
         };
-        var zinc = Brushes.White;
-        var bottomBar = MacAppearance.Below(bottom, zinc);
+        var bottomBar = MacAppearance.Below(bottom, Brushes.White);
         DockPanel.SetDock(bottomBar, Dock.Top);
         DockPanel.SetDock(composer, Dock.Bottom);
         scroll = new ScrollViewer { Content = new Border { Padding = new Thickness(16, 12), Child = messages } };
