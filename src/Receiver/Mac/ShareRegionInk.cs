@@ -59,8 +59,8 @@ internal sealed class ShareRegionInk
             {
                 int source = Math.Min(memo.Height - 1, (int)((target - top) / scaleY));
                 var row = MemoryMarshal.Cast<byte, uint>(px.AsSpan(target * frame.Stride + x * 4, (right - x) * 4));
-                var source_row = MemoryMarshal.Cast<byte, uint>(memo.Pixels.AsSpan(source * memo.Width * 4, memo.Width * 4));
-                for (int i = 0; i < row.Length; i++) row[i] = source_row[Math.Min(memo.Width - 1, (int)(i / scaleX))] | 0xFF000000;
+                var sourceRow = MemoryMarshal.Cast<byte, uint>(memo.Pixels.AsSpan(source * memo.Width * 4, memo.Width * 4));
+                for (int i = 0; i < row.Length; i++) row[i] = sourceRow[Math.Min(memo.Width - 1, (int)(i / scaleX))] | 0xFF000000;
             }
         }
         return new(frame.Width, frame.Height, frame.Stride, px);
@@ -156,10 +156,10 @@ internal sealed class ShareRegionInk
         // Coordinates are clamped to the 0..8191 canvas, and the walk steps one pixel at a time
         // toward the target.
         int x = Math.Clamp(from.X, 0, 8191), y = Math.Clamp(from.Y, 0, 8191), tx = Math.Clamp(to.X, 0, 8191), ty = Math.Clamp(to.Y, 0, 8191);
-        int dx = Math.Abs(tx - x), dy = -Math.Abs(ty - y), step_x = x < tx ? 1 : -1, step_y = y < ty ? 1 : -1, error = dx + dy;
+        int dx = Math.Abs(tx - x), dy = -Math.Abs(ty - y), stepX = x < tx ? 1 : -1, stepY = y < ty ? 1 : -1, error = dx + dy;
         // Width is split around the centre. For example, 3 gives 1 pixel before and 1 after, and 4
         // gives 1 before and 2 after.
-        int width_capacity = Math.Clamp(width, 1, 64), before = (width_capacity - 1) / 2, after = width_capacity / 2;
+        int clampedWidth = Math.Clamp(width, 1, 64), before = (clampedWidth - 1) / 2, after = clampedWidth / 2;
         Dictionary<int, Run> marks = new();
         while (true)
         {
@@ -172,8 +172,8 @@ internal sealed class ShareRegionInk
             }
             if (x == tx && y == ty) break;
             int doubled = error * 2;
-            if (doubled >= dy) { error += dy; x += step_x; }
-            if (doubled <= dx) { error += dx; y += step_y; }
+            if (doubled >= dy) { error += dy; x += stepX; }
+            if (doubled <= dx) { error += dx; y += stepY; }
         }
         foreach (var (row, mark) in marks) PaintRun(rows, row, mark);
     }
