@@ -109,8 +109,8 @@ internal sealed class MacBroadcastCapture : IAsyncDisposable
             sink = ObjectiveC.Send(SinkClass.Value, ObjectiveC.Selector("new"));
             queue = dispatch_queue_create("kr.co.lansalin2027.capture", nint.Zero);
             if (sink == nint.Zero || queue == nint.Zero) throw new IOException("공유 화면 출력 장치를 만들지 못했습니다.");
-            var type = ObjectiveC.Send(ObjectiveC.Class("SCStream"), ObjectiveC.Selector("alloc"));
-            stream = ObjectiveC.InitFilter(type, ObjectiveC.Selector("initWithFilter:configuration:delegate:"), filter, config, sink);
+            var allocated = ObjectiveC.Send(ObjectiveC.Class("SCStream"), ObjectiveC.Selector("alloc"));
+            stream = ObjectiveC.InitFilter(allocated, ObjectiveC.Selector("initWithFilter:configuration:delegate:"), filter, config, sink);
             if (stream == nint.Zero) throw new IOException("공유 화면 스트림을 만들지 못했습니다.");
             // Registered before outputs are added and capture starts, so the first callbacks
             // already find this capture.

@@ -110,24 +110,24 @@ internal sealed class ShareRegionSurface : Control
         {
             return null;
         }
-        var point = CGDisplayBounds(display);
+        var displayBounds = CGDisplayBounds(display);
         // Returns null unless the whole control lies on the one display found. The .01 tolerance
         // absorbs floating-point error at display edges.
-        if (point.Width <= 0 || point.Height <= 0 || screen.X < point.X - .01 || y < point.Y - .01
-            || screen.X + Bounds.Width > point.X + point.Width + .01 || y + Bounds.Height > point.Y + point.Height + .01)
+        if (displayBounds.Width <= 0 || displayBounds.Height <= 0 || screen.X < displayBounds.X - .01 || y < displayBounds.Y - .01
+            || screen.X + Bounds.Width > displayBounds.X + displayBounds.Width + .01 || y + Bounds.Height > displayBounds.Y + displayBounds.Height + .01)
         {
             return null;
         }
         var capture = ScreenCapture.Describe(display);
         // Maps points to capture pixels. For example, a capture 2880 wide over 1440 points gives a
         // scale of 2.
-        var scaleX = capture.Width / point.Width;
-        var scaleY = capture.Height / point.Height;
+        var scaleX = capture.Width / displayBounds.Width;
+        var scaleY = capture.Height / displayBounds.Height;
         // Top and left edges round up; other edges round down so the overlay stays inside its control.
-        var left = Math.Max(0, (int)Math.Ceiling((screen.X - point.X) * scaleX));
-        var top = Math.Max(0, (int)Math.Ceiling((y - point.Y) * scaleY));
-        var right = Math.Min(capture.Width, (int)Math.Floor((screen.X + Bounds.Width - point.X) * scaleX));
-        var bottom = Math.Min(capture.Height, (int)Math.Floor((y + Bounds.Height - point.Y) * scaleY));
+        var left = Math.Max(0, (int)Math.Ceiling((screen.X - displayBounds.X) * scaleX));
+        var top = Math.Max(0, (int)Math.Ceiling((y - displayBounds.Y) * scaleY));
+        var right = Math.Min(capture.Width, (int)Math.Floor((screen.X + Bounds.Width - displayBounds.X) * scaleX));
+        var bottom = Math.Min(capture.Height, (int)Math.Floor((y + Bounds.Height - displayBounds.Y) * scaleY));
         // Null when rounding leaves no pixels, for example for a control only slightly wider than
         // 2 points.
         return right <= left || bottom <= top ? null : new RegionWindow.Selection(

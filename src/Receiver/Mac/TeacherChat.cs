@@ -48,7 +48,7 @@ internal sealed class TeacherChat : IDisposable
             Children = { TeacherAppearance.Heading("채팅") } };
         Grid.SetColumn(actions, 1); header.Children.Add(actions);
         // Keep the composer stationary when the message list grows.
-        var copyComposer = new DockPanel { LastChildFill = true };
+        var pane = new DockPanel { LastChildFill = true };
         clearFilter.Classes.Add("teacher-action");
         clearFilter.Click += (_, _) => Filter(null);
         announcement = new Border { Background = TeacherAppearance.Paper,
@@ -56,7 +56,7 @@ internal sealed class TeacherChat : IDisposable
             Padding = new Thickness(16, 8), Child = notice, IsVisible = false };
         filterRow = new StackPanel { Margin = new Thickness(16, 0, 16, 6), IsVisible = false,
             Children = { clearFilter } };
-        var bottom = new StackPanel { Children = { header, announcement, filterRow } };
+        var top = new StackPanel { Children = { header, announcement, filterRow } };
         var helpText = TeacherAppearance.Caption("Enter 또는 전송 버튼으로 보내기");
         helpText.HorizontalAlignment = HorizontalAlignment.Right;
         var composer = new Border { BorderBrush = MacAppearance.Line,
@@ -68,16 +68,16 @@ internal sealed class TeacherChat : IDisposable
             if (change.Property == TextBlock.TextProperty)
                 status.IsVisible = !string.IsNullOrWhiteSpace(status.Text);
         };
-        var bottomBar = MacAppearance.Below(bottom, Brushes.White);
-        DockPanel.SetDock(bottomBar, Dock.Top);
+        var topBar = MacAppearance.Below(top, Brushes.White);
+        DockPanel.SetDock(topBar, Dock.Top);
         DockPanel.SetDock(composer, Dock.Bottom);
         scroll = new ScrollViewer { Content = new Border { Padding = new Thickness(16, 12), Child = messages } };
-        copyComposer.Children.Add(bottomBar);
-        copyComposer.Children.Add(composer);
+        pane.Children.Add(topBar);
+        pane.Children.Add(composer);
         // The scroll viewer must be added last so LastChildFill gives it the space left between
         // header and composer.
-        copyComposer.Children.Add(scroll);
-        Layout = new Border { Background = Brushes.White, Child = copyComposer };
+        pane.Children.Add(scroll);
+        Layout = new Border { Background = Brushes.White, Child = pane };
         input.SubmitRequested += async () => await SendAsync();
         editNotice.Click += async (_, _) => await EditNoticeAsync();
         permissions.Click += (_, _) => {

@@ -74,9 +74,9 @@ internal sealed class TeacherDrawingControls
         this.canUse = canUse;
         this.changed = changed;
         var items = new List<Control>();
-        foreach (var (name, index) in new[] { ("자유 펜", TeacherInkTool.Pen), ("선", TeacherInkTool.Line), ("화살표", TeacherInkTool.Arrow), ("사각형", TeacherInkTool.Rectangle), ("원", TeacherInkTool.Ellipse), ("텍스트", TeacherInkTool.Text) })
+        foreach (var (name, tool) in new[] { ("자유 펜", TeacherInkTool.Pen), ("선", TeacherInkTool.Line), ("화살표", TeacherInkTool.Arrow), ("사각형", TeacherInkTool.Rectangle), ("원", TeacherInkTool.Ellipse), ("텍스트", TeacherInkTool.Text) })
         {
-            items.Add(new MenuItem { Header = name, Tag = index, ToggleType = MenuItemToggleType.CheckBox, GroupName = "TeacherInkTool" });
+            items.Add(new MenuItem { Header = name, Tag = tool, ToggleType = MenuItemToggleType.CheckBox, GroupName = "TeacherInkTool" });
         }
         items.Add(new MenuItem { Header = "마우스", ToggleType = MenuItemToggleType.CheckBox });
         items.Add(new Separator());

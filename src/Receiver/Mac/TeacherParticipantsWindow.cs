@@ -206,8 +206,8 @@ internal sealed class TeacherParticipantsWindow : Window
 
         // Confirmation is asked for every mode except index 0, the unrestricted entry; choosing 0
         // applies at once.
-        var relax = mode != 0;
-        if (relax && !await TeacherDialogs.ConfirmAsync(this, "입장 제한", "새 등급 조건을 충족하지 않는 참여자는 강의에서 나가게 됩니다.", "적용")) return;
+        var restrict = mode != 0;
+        if (restrict && !await TeacherDialogs.ConfirmAsync(this, "입장 제한", "새 등급 조건을 충족하지 않는 참여자는 강의에서 나가게 됩니다.", "적용")) return;
         await RequestAsync(() => session.SetAdmissionPermissionAsync(mode));
     }
 

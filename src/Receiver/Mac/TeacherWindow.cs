@@ -146,17 +146,17 @@ internal sealed class TeacherWindow : Window
         brand.Children.Add(TeacherAppearance.Caption(typeof(TeacherWindow).Assembly.GetName().Version!.ToString(3)));
         top.Children.Add(brand);
         teacherName.MaxWidth = 160; teacherName.TextTrimming = TextTrimming.CharacterEllipsis;
-        var session = new Grid
+        var lecture = new Grid
         {
             ColumnDefinitions = new("Auto,Auto,*"),
             ColumnSpacing = 8
         };
-        session.ColumnDefinitions[0].MaxWidth = 180;
-        session.Children.Add(lectureName);
+        lecture.ColumnDefinitions[0].MaxWidth = 180;
+        lecture.Children.Add(lectureName);
         Grid.SetColumn(teacherName, 1);
-        session.Children.Add(teacherName);
-        Grid.SetColumn(session, 1);
-        top.Children.Add(session);
+        lecture.Children.Add(teacherName);
+        Grid.SetColumn(lecture, 1);
+        top.Children.Add(lecture);
 
         var source = new StackPanel { Margin = new(14, 11), Spacing = 8 };
         var shareHeading = new StackPanel { Spacing = 8 };
