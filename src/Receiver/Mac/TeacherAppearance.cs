@@ -76,12 +76,12 @@ internal static class TeacherAppearance
         name.FontSize = 13;
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         // Any role code not listed here shows as the student label.
-        var role = participant.Role switch
+        var role = (USER_LEVEL_CODE)participant.Role switch
         {
-            10 => "주강사",
-            11 => "보조강사",
-            50 => "참관",
-            254 => "게스트",
+            USER_LEVEL_CODE.TEACHER => "주강사",
+            USER_LEVEL_CODE.SUB_TEACHER => "보조강사",
+            USER_LEVEL_CODE.WATCHER => "참관",
+            USER_LEVEL_CODE.GUEST => "게스트",
             _ => "학생"
         };
         // Tags are appended in a fixed order. For example, role 11, speaking, with chat off gives

@@ -9,7 +9,7 @@ namespace LansaLin.Receiver.Mac;
 
 internal sealed class TeacherParticipantsWindow : Window
 {
-    private const byte AssistantRole = 11;
+    private const byte AssistantRole = (byte)USER_LEVEL_CODE.SUB_TEACHER;
 
     private readonly BroadcastSession session;
     private readonly Action<uint> openWhisper;
