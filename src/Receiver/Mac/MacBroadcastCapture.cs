@@ -100,7 +100,7 @@ internal sealed class MacBroadcastCapture : IAsyncDisposable
             SetBool(config, ObjectiveC.Selector("setCapturesAudio:"), systemAudio ? (byte)1 : (byte)0);
             if (systemAudio)
             {
-                ObjectiveC.SetSize(config, ObjectiveC.Selector("setSampleRate:"), 48_000);
+                ObjectiveC.SetSize(config, ObjectiveC.Selector("setSampleRate:"), BroadcastPcmMixer.SampleRate);
                 ObjectiveC.SetSize(config, ObjectiveC.Selector("setChannelCount:"), 1);
                 // Leaves this process's own sound out of the capture, so broadcast playback is not
                 // mixed back in.

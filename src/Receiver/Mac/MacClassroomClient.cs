@@ -242,7 +242,7 @@ internal sealed class MacAudioOutput : IDisposable
         // 48 kHz, mono, 16-bit: two bytes per frame and per packet.
         AudioFormat format = new()
         {
-            SampleRate = 48000, FormatId = 0x6C70636D, Flags = 12,
+            SampleRate = CLIENT_AUDIO_CONST.SAMPLE_RATE, FormatId = 0x6C70636D, Flags = 12,
             BytesPerPacket = 2, FramesPerPacket = 1, BytesPerFrame = 2,
             Channels = 1, Bits = 16
         };

@@ -92,7 +92,7 @@ internal sealed class MacMicrophoneInput : IAsyncDisposable
             if (!grant.CanSend) throw new InvalidOperationException("음성 참여 권한이 없습니다.");
         }
         callback = Receive;
-        var format = new AudioFormat { SampleRate = 48_000, FormatId = 1819304813, Flags = 12, BytesPerPacket = 2, FramesPerPacket = 1, BytesPerFrame = 2, Channels = 1, Bits = 16 };
+        var format = new AudioFormat { SampleRate = CLIENT_AUDIO_CONST.SAMPLE_RATE, FormatId = 1819304813, Flags = 12, BytesPerPacket = 2, FramesPerPacket = 1, BytesPerFrame = 2, Channels = 1, Bits = 16 };
         Check(AudioQueueNewInput(ref format, callback, 0, 0, 0, 0, out queue));
         try
         {

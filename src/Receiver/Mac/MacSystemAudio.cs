@@ -45,7 +45,7 @@ internal static class MacSystemAudio
         // Accepts at most 48,000 frames, one second at 48 kHz, and 1 or 2 channels. Samples must
         // be 32-bit float or 16-bit integer and pass the flag tests. Anything else throws before
         // data is read.
-        if (count > 48_000 || format.Rate != 48_000 || format.Id != 1819304813
+        if (count > 48_000 || format.Rate != BroadcastPcmMixer.SampleRate || format.Id != 1819304813
             || format.Channels is < 1 or > 2 || (format.Flags & 2) != 0
             || (floating ? format.Bits != 32 : format.Bits != 16 || (format.Flags & 4) == 0))
             throw new InvalidDataException("시스템 소리 PCM 형식이 지원 범위를 벗어났습니다.");

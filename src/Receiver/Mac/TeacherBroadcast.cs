@@ -343,7 +343,7 @@ internal sealed class TeacherBroadcast : IAsyncDisposable
         {
             using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(20));
             // 960 samples per 20 ms tick is 48,000 samples per second.
-            var pcm = new short[960];
+            var pcm = new short[BroadcastPcmMixer.SamplesPerFrame];
             // The loop also ends when the session is no longer sending.
             while (await timer.WaitForNextTickAsync(stop.Token).ConfigureAwait(false)
                 && session.IsSending)
