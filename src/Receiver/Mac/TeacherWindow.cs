@@ -194,7 +194,7 @@ internal sealed class TeacherWindow : Window
         preview.Children.Add(sidePanel);
         preview.Children.Add(new ShareResizeGrip(this));
 
-        var participants = MacAppearance.Tool("참여자 관리", "M18,21 A8,8 0 0 0 2,21 M15,8 A5,5 0 1 1 5,8 A5,5 0 1 1 15,8 M22,20 C22,16.63 20,13.5 18,12 A5,5 0 0 0 17.55,3.7");
+        var participants = MacAppearance.Tool("참여자 관리", MacAppearance.Participants);
         participants.Name = "ParticipantsButton";
         participants.Click += (_, _) => chat.OpenParticipants(false);
         var pinWindow = MacAppearance.Tool("항상 위", "M8,2 H12 M9,2 V7 L5,11 V13 H15 V11 L11,7 V2 M10,13 V19");
@@ -207,9 +207,9 @@ internal sealed class TeacherWindow : Window
         pinWindow.Click += (_, _) => { Topmost = !Topmost; SyncPin(); };
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         actions.Children.Add(PanelToggle("ChatPanelToggle", "채팅", sidebar,
-            "M1,2 H15 V11 H7 L3,15 V11 H1 Z"));
+            MacAppearance.Chat));
         actions.Children.Add(PanelToggle("SettingsPanelToggle", "설정", sidePanel,
-            "M8,1 H12 L12.6,3.5 L14.2,4.4 L16.7,3.7 L18.7,7.2 L16.8,9 V11 L18.7,12.8 L16.7,16.3 L14.2,15.6 L12.6,16.5 L12,19 H8 L7.4,16.5 L5.8,15.6 L3.3,16.3 L1.3,12.8 L3.2,11 V9 L1.3,7.2 L3.3,3.7 L5.8,4.4 L7.4,3.5 Z M7,10 A3,3 0 1 0 13,10 A3,3 0 1 0 7,10"));
+            MacAppearance.Settings));
         actions.Children.Add(drawing.Pen);
         actions.Children.Add(drawing.Eraser);
         actions.Children.Add(drawing.Undo);

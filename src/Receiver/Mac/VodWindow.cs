@@ -84,7 +84,7 @@ internal sealed class VodWindow : Window {
         play.Click += (_, _) => TogglePlaying();
         play.Classes.Add("accent");
         play.MinWidth = 72;
-        var settings = MacAppearance.Tool("재생 설정", "M8,1 H12 L12.6,3.5 L14.2,4.4 L16.7,3.7 L18.7,7.2 L16.8,9 V11 L18.7,12.8 L16.7,16.3 L14.2,15.6 L12.6,16.5 L12,19 H8 L7.4,16.5 L5.8,15.6 L3.3,16.3 L1.3,12.8 L3.2,11 V9 L1.3,7.2 L3.3,3.7 L5.8,4.4 L7.4,3.5 Z M7,10 A3,3 0 1 0 13,10 A3,3 0 1 0 7,10");
+        var settings = MacAppearance.Tool("재생 설정", MacAppearance.Settings);
         var settingsPanel = new StackPanel { MinWidth = 160, Spacing = 5 };
         settingsPanel.Children.Add(new TextBlock { Text = "음량", Foreground = MacAppearance.Muted });
         settingsPanel.Children.Add(volume);
