@@ -18,7 +18,7 @@ internal static class ScreenCapture
     const long MaxPixels = 64L * 1024 * 1024;
 
     [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSend")]
-    static extern nint AddObject(nint item, nint selector, nint app);
+    static extern nint ArrayWithObject(nint item, nint selector, nint app);
     [DllImport(CoreGraphics)]
     [return: MarshalAs(UnmanagedType.I1)]
     static extern bool CGPreflightScreenCaptureAccess();
@@ -107,7 +107,7 @@ internal static class ScreenCapture
         var empty = ObjectiveC.Send(ObjectiveC.Class("NSArray"), ObjectiveC.Selector("array"));
         // The display is captured without this program's application, so its own windows stay out
         // of the screenshot; the empty array adds none of its windows back.
-        var applications = AddObject(ObjectiveC.Class("NSArray"), ObjectiveC.Selector("arrayWithObject:"), app);
+        var applications = ArrayWithObject(ObjectiveC.Class("NSArray"), ObjectiveC.Selector("arrayWithObject:"), app);
         return ObjectiveC.InitFilter(ObjectiveC.Send(ObjectiveC.Class("SCContentFilter"), ObjectiveC.Selector("alloc")),
             ObjectiveC.Selector("initWithDisplay:excludingApplications:exceptingWindows:"), display, applications, empty);
     });
