@@ -44,13 +44,13 @@ public class PackLib
         // Palette entries are numbered in order of first appearance.
         for (int j = 0; j < PixelCount; j++)
         {
-            int src_v;
+            int color;
             int offset = j * elementSize;
             if (elementSize == 2)
-                src_v = (src[offset] << 8) | src[offset + 1];
+                color = (src[offset] << 8) | src[offset + 1];
             else
-                src_v = (src[offset] << 16) | (src[offset + 1] << 8) | src[offset + 2];
-            if (Colors.TryGetValue(src_v, out int index) == false)
+                color = (src[offset] << 16) | (src[offset + 1] << 8) | src[offset + 2];
+            if (Colors.TryGetValue(color, out int index) == false)
             {
                 // A 257th distinct colour stops the scan, and ColorCount 257 then falls through to
                 // raw bytes.
@@ -60,7 +60,7 @@ public class PackLib
                     break;
                 }
                 index = ColorCount;
-                Colors[src_v] = index;
+                Colors[color] = index;
                 Array.Copy(src, offset, ColorPalette, index * elementSize, elementSize);
                 ColorCount++;
             }
